@@ -1001,6 +1001,31 @@ namespace JalsaNex
             }
         }
 
+        // The control's value in the file's own form, as Show reads it.
+        static string Current(Option option)
+        {
+            switch (option.Kind)
+            {
+                case Kind.Switch:
+                    bool on = ((CheckBox)option.Control).IsChecked == true;
+                    return option.Words?[on ? 1 : 0] ?? (on ? "1" : "0");
+                case Kind.SwitchOff:
+                    return ((CheckBox)option.Control).IsChecked == true ? "0" : "1";
+                case Kind.Number:
+                    double value = ((Slider)option.Control).Value;
+                    return option.Scale > 0 ? (value / option.Scale).ToString(CultureInfo.InvariantCulture)
+                        : ((int)Math.Round(value)).ToString(CultureInfo.InvariantCulture);
+                case Kind.Choice:
+                    ComboBox box = (ComboBox)option.Control;
+                    int i = box.SelectedIndex;
+                    // The extra item, when there is one, is the last.
+                    if (option.Extra != null && i == box.Items.Count - 1) return option.Extra;
+                    return option.Words != null ? option.Words[i] : option.Values[i].ToString(CultureInfo.InvariantCulture);
+                default:
+                    return ((TextBox)option.Control).Text.Trim();
+            }
+        }
+
         static bool Changed(Option option)
         {
             // An option not found on load never counts as changed, so a disabled row is never
