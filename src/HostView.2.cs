@@ -475,7 +475,7 @@ namespace JalsaNex
             }
             string folder = launcher.GameFolder;
 
-            if (Integrity.Last.DllModified && !Dialog.Ask(launcher.Owner,
+            if (Integrity.Last != null && Integrity.Last.DllModified && !Dialog.Ask(launcher.Owner,
                 "Modified Seltavo file",
                 "The Seltavo game file looks modified — it is not the official Seltavo build. Players who join could be affected. Start the server anyway?"))
             {

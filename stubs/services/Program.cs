@@ -1,0 +1,29 @@
+// Starts one stand-in service by name on 127.0.0.1: mono services.exe <service> <port> [folder]
+using System;
+using System.Threading;
+
+namespace Stubs
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("usage: services.exe files|clans <port> [folder]");
+                return 2;
+            }
+            int port = int.Parse(args[1]);
+            string folder = args.Length > 2 ? args[2] : ".";
+            IDisposable service;
+            switch (args[0])
+            {
+                case "files": service = new FileServer(port, folder); break;
+                default: Console.Error.WriteLine("unknown service " + args[0]); return 2;
+            }
+            Console.WriteLine(args[0] + " listening on 127.0.0.1:" + port);
+            using (service) Thread.Sleep(Timeout.Infinite);
+            return 0;
+        }
+    }
+}
