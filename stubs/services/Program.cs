@@ -19,6 +19,7 @@ namespace Stubs
             switch (args[0])
             {
                 case "files": service = new FileServer(port, folder); break;
+                case "clans": service = new ClanBoard(port); break;
                 default: Console.Error.WriteLine("unknown service " + args[0]); return 2;
             }
             Console.WriteLine(args[0] + " listening on 127.0.0.1:" + port);
