@@ -173,7 +173,7 @@ namespace JalsaNex
 			this.mods = new ModsView(this.launcher);
 			this.maps = new MapsView(this.launcher, new Func<bool>(this.Windowed), delegate(string map)
 			{
-				this.navMultiplayer.IsChecked = true;
+				this.OpenTab("TabServers");
 				this.play.Search(map);
 			});
 			this.config = new ConfigView(this.launcher, new Func<bool>(this.Windowed), ConfigView.Page.Game);
