@@ -30,6 +30,13 @@ namespace JalsaNex.Tests
         }
 
         [Fact]
+        public void ScreenModesComeFromTheDisplay()
+        {
+            Assert.Equal(new[] { "1024x768", "1280x720", "1920x1080" }, KeyNames.ScreenModes());
+            Assert.Equal(new[] { 60, 144 }, KeyNames.RefreshRates());
+        }
+
+        [Fact]
         public void RendererBorderlessAndFrameLimitWriteTheirKeys()
         {
             string game = Made.Game(
