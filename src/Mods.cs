@@ -588,7 +588,7 @@ namespace JalsaNex
                 string drop = CommonTopFolder(game, zip);
                 // The trailing backslash stops a sibling such as mods\BigMap2 passing as inside
                 // mods\BigMap.
-                string root = Path.GetFullPath(folder) + "\\";
+                string root = Path.GetFullPath(folder + "\\");
                 // Total uncompressed size, so progress is a fraction and not
                 // just a count of entries.
                 long total = 0;
