@@ -11,7 +11,7 @@ namespace JalsaNex {
         /// <summary>
         /// Group 2 is the name after the hex code; it is preferred when present.
         /// </summary>
-        static readonly Regex CodeLine=new Regex(@"^Exception code:\s*([0-9A-Fa-f]{8})\s*(\S*)",RegexOptions.Multiline);
+        static readonly Regex CodeLine=new Regex(@"^Exception code:\s*([0-9A-Fa-f]{8})[ \t]*(\S*)",RegexOptions.Multiline);
         static readonly Regex FaultLine=new Regex(@"^Fault address:\s*([0-9A-Fa-f]{8})",RegexOptions.Multiline);
         static readonly Regex ModuleLine=new Regex(@"^([0-9A-Fa-f]{8})h\s+(\d+)\s+(\S+)",RegexOptions.Multiline);
 

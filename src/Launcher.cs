@@ -177,9 +177,9 @@ namespace JalsaNex
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
 
-            // With Direct3D 8, check the game's DLL supports it.
-            if (kind == Renderer.Kind.Direct3D8 && !Renderer.Supported(GameFolder))
-                note = " (Direct3D 8: Orlen's DX11 needs a newer Seltavo DLL)";
+            // With Sachal's DX11, check the game's DLL supports it.
+            if (kind == Renderer.Kind.Sachal && !Renderer.Supported(GameFolder))
+                note = " (" + Renderer.Name(kind) + " needs a newer Seltavo DLL)";
 
             if (!Settings.GraphicsFix)
             {

@@ -24,6 +24,29 @@ namespace JalsaNex.Tests
             return game;
         }
 
+        // A game folder whose igi2.exe is the game stand-in.
+        public static string StandInGame(params string[] pathsAndTexts)
+        {
+            string game = Game(pathsAndTexts);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "igi2.exe"), Path.Combine(game, "igi2.exe"), true);
+            return game;
+        }
+
+        // Starts a program of the game folder as the launcher does and waits for it to end.
+        public static int Run(string game, string program, string arguments)
+        {
+            using (var process = JalsaNex.Game.Start(game, program, arguments))
+            {
+                if (!process.WaitForExit(30000)) throw new TimeoutException(program + " did not end");
+                return process.ExitCode;
+            }
+        }
+
+        public static string[] Launched(string game)
+        {
+            return File.ReadAllLines(Path.Combine(game, "launched.txt"));
+        }
+
         public static string Write(string folder, string path, string text)
         {
             string full = Path.Combine(folder, path.Replace('\\', '/'));
@@ -75,6 +98,67 @@ namespace JalsaNex.Tests
             table.WriteTo(file);
             data.WriteTo(file);
             code.WriteTo(file);
+            return file.ToArray();
+        }
+
+        // A mission.qvm whose mission record holds the id, the name key, the area and the folder.
+        public static byte[] Mission(int id, string nameKey, string area, string folder)
+        {
+            var strings = new[] { nameKey, "", area, folder };
+            var data = new MemoryStream();
+            var table = new MemoryStream();
+            foreach (var text in strings)
+            {
+                Word(table, (int)data.Length);
+                var bytes = Encoding.ASCII.GetBytes(text);
+                data.Write(bytes, 0, bytes.Length);
+                data.WriteByte(0);
+            }
+            // One record of 13 arguments: argument 0 the id, 5 the name, 6 the description, 11 the
+            // area and 12 the folder; the rest 0.
+            var literals = new MemoryStream();
+            literals.WriteByte(7);
+            Word(literals, 13);
+            int values = 5 + 13 * 4;
+            for (int i = 0; i < 13; i++) Word(literals, values + 2 * i);
+            for (int i = 0; i < 13; i++)
+            {
+                int text = i == 5 ? 0 : i == 6 ? 1 : i == 11 ? 2 : i == 12 ? 3 : -1;
+                if (i == 0) { literals.WriteByte(9); literals.WriteByte((byte)id); }
+                else if (text >= 0) { literals.WriteByte(15); literals.WriteByte((byte)text); }
+                else { literals.WriteByte(21); literals.WriteByte(0); }
+            }
+            literals.WriteByte(0);
+            var header = new byte[64];
+            Encoding.ASCII.GetBytes("LOOP").CopyTo(header, 0);
+            Put(header, 28, 64); Put(header, 36, (int)table.Length);
+            Put(header, 32, 64 + (int)table.Length);
+            Put(header, 44, 64 + (int)table.Length + (int)data.Length); Put(header, 48, (int)literals.Length);
+            var file = new MemoryStream();
+            file.Write(header, 0, 64);
+            table.WriteTo(file);
+            data.WriteTo(file);
+            literals.WriteTo(file);
+            return file.ToArray();
+        }
+
+        // A LANGUAGE\english\missions.res with one NAME and CSTR record pair for each key and text.
+        public static byte[] MissionTexts(params string[] keysAndTexts)
+        {
+            var file = new MemoryStream();
+            var head = new byte[20];
+            Encoding.ASCII.GetBytes("ILFF").CopyTo(head, 0);
+            Encoding.ASCII.GetBytes("IRES").CopyTo(head, 16);
+            file.Write(head, 0, 20);
+            for (int i = 0; i < keysAndTexts.Length; i++)
+            {
+                var bytes = Encoding.UTF8.GetBytes((i % 2 == 0 ? "missions:text/" : "") + keysAndTexts[i] + "\0");
+                file.Write(Encoding.ASCII.GetBytes(i % 2 == 0 ? "NAME" : "CSTR"), 0, 4);
+                Word(file, bytes.Length);
+                Word(file, 0);
+                Word(file, 16 + bytes.Length);
+                file.Write(bytes, 0, bytes.Length);
+            }
             return file.ToArray();
         }
 
