@@ -14,6 +14,7 @@ namespace Stubs.Game
         {
             File.WriteAllLines("launched.txt", args);
             if (File.Exists("crash.txt")) return Crash(File.ReadAllLines("crash.txt"));
+            if (Array.Exists(args, a => a.Equals("serverdedicated", StringComparison.OrdinalIgnoreCase))) return Server.Run(args);
             return 0;
         }
 

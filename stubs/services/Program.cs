@@ -10,7 +10,7 @@ namespace Stubs
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: services.exe files|clans|router|reports|relay <port> [folder]");
+                Console.Error.WriteLine("usage: services.exe files|clans|router|reports|relay|master|geo|bans <port> [folder]");
                 return 2;
             }
             int port = int.Parse(args[1]);
@@ -22,6 +22,10 @@ namespace Stubs
                 case "clans": service = new ClanBoard(port); break;
                 case "reports": service = new ReportReceiver(port); break;
                 case "relay": service = new Relay(port); break;
+                case "master": service = new Master(port); break;
+                // The flags come from the folder.
+                case "geo": service = new GeoService(port, folder); break;
+                case "bans": service = new BanList(port); break;
                 // SSDP on the port, the description and control on the next one.
                 case "router": service = new Router(port, port + 1); break;
                 default: Console.Error.WriteLine("unknown service " + args[0]); return 2;
