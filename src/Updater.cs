@@ -82,7 +82,7 @@ namespace JalsaNex
                 foreach (var item in Outdated(manifest, game, launcherExe))
                 {
                     byte[] data = client.DownloadData(new Uri(new Uri(url), item.Url));
-                    if (data.LongLength != item.Size || Hash(data) != item.Sha256.ToLowerInvariant())
+                    if (data.LongLength != item.Size || GraphicsFix.Sha256(data) != item.Sha256.ToLowerInvariant())
                         throw new InvalidDataException(item.Name + " does not match the signed update.");
                     files[item] = data;
                 }
@@ -185,11 +185,6 @@ namespace JalsaNex
             return game == null ? null : System.IO.Path.Combine(game, item.Path);
         }
 
-        internal static string HashFile(string path) { return Hash(File.ReadAllBytes(path)); }
-
-        private static string Hash(byte[] data)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-        }
+        internal static string HashFile(string path) { return GraphicsFix.Sha256(File.ReadAllBytes(path)); }
     }
 }

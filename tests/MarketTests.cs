@@ -20,12 +20,11 @@ namespace JalsaNex.Tests
             return memory.ToArray();
         }
 
-        private static string Sha(byte[] data) { return BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 
         private static string Entry(string id, string version, string url, byte[] zip, string sha = null)
         {
             return "{\"id\":\"" + id + "\",\"name\":\"" + id + " mod\",\"version\":\"" + version + "\",\"download\":{\"url\":\"" + url +
-                "\",\"size\":" + zip.Length + (sha == "" ? "" : ",\"sha256\":\"" + (sha ?? Sha(zip)) + "\"") + "}}";
+                "\",\"size\":" + zip.Length + (sha == "" ? "" : ",\"sha256\":\"" + (sha ?? GraphicsFix.Sha256(zip)) + "\"") + "}}";
         }
 
         [Fact]
@@ -66,7 +65,7 @@ namespace JalsaNex.Tests
             using (var market = new FileServer(HttpService.FreePort(), folder))
             {
                 var mods = Market.Parse("{\"mods\":[" + Entry("guns", "1.0", market.Url + "guns-1.zip", first) + "," +
-                    Entry("bad", "1.0", market.Url + "guns-1.zip", first, Sha(second)) + "]}", new List<string>());
+                    Entry("bad", "1.0", market.Url + "guns-1.zip", first, GraphicsFix.Sha256(second)) + "]}", new List<string>());
                 string downloads = Made.Folder();
                 Assert.Throws<MarketException>(() => Market.Download(mods[1], downloads, delegate { }));
                 Assert.False(File.Exists(Path.Combine(downloads, "bad.zip")));

@@ -48,7 +48,6 @@ namespace JalsaNex.Tests
             }
         }
 
-        private static string Sha(byte[] data) { return BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
 
         // An update folder with one new plugin dll and an unchanged patch ini, served over HTTP.
         private static string Publish(Signer signer, long serial, byte[] dll, string dllSha = null)
@@ -56,8 +55,8 @@ namespace JalsaNex.Tests
             string folder = Made.Folder();
             File.WriteAllBytes(Path.Combine(folder, "dll.bin"), dll);
             string manifest = "{\"Serial\":" + serial + ",\"Items\":[" +
-                "{\"Name\":\"Seltavo patch\",\"Path\":\"plugins\\\\igi2_unified.dll\",\"Size\":" + dll.Length + ",\"Sha256\":\"" + (dllSha ?? Sha(dll)) + "\",\"Url\":\"dll.bin\"}," +
-                "{\"Name\":\"Patch settings\",\"Path\":\"IGI2Patch.ini\",\"Size\":2,\"Sha256\":\"" + Sha(Encoding.ASCII.GetBytes("[]")) + "\",\"Url\":\"ini.bin\"}]}";
+                "{\"Name\":\"Seltavo patch\",\"Path\":\"plugins\\\\igi2_unified.dll\",\"Size\":" + dll.Length + ",\"Sha256\":\"" + (dllSha ?? GraphicsFix.Sha256(dll)) + "\",\"Url\":\"dll.bin\"}," +
+                "{\"Name\":\"Patch settings\",\"Path\":\"IGI2Patch.ini\",\"Size\":2,\"Sha256\":\"" + GraphicsFix.Sha256(Encoding.ASCII.GetBytes("[]")) + "\",\"Url\":\"ini.bin\"}]}";
             File.WriteAllText(Path.Combine(folder, "manifest.json"), manifest);
             File.WriteAllBytes(Path.Combine(folder, "manifest.sig"), signer.Sign(Encoding.UTF8.GetBytes(manifest)));
             return folder;
@@ -97,7 +96,7 @@ namespace JalsaNex.Tests
         {
             var signer = new Signer();
             string game = Made.Game(@"plugins\igi2_unified.dll", "old");
-            using (var server = new FileServer(HttpService.FreePort(), Publish(signer, 7, new byte[] { 1, 2, 3 }, Sha(new byte[] { 9 }))))
+            using (var server = new FileServer(HttpService.FreePort(), Publish(signer, 7, new byte[] { 1, 2, 3 }, GraphicsFix.Sha256(new byte[] { 9 }))))
             {
                 var stranger = Assert.Throws<CryptographicException>(() => Updater.Check(server.Url, 0, game, Updater.LauncherExe, new Signer().PublicKey));
                 Assert.Contains("signed", stranger.Message);
