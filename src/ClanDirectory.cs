@@ -65,11 +65,13 @@ namespace JalsaNex
             ThreadPool.QueueUserWorkItem(delegate
             {
                 List<ClanInfo> list = null;
+                List<Dictionary<string, object>> listed = null;
                 string error = null;
                 try
                 {
                     var answer = Parse(Request(null));
-                    list = ((IEnumerable)answer["clans"]).Cast<Dictionary<string, object>>().Select(ToClan).ToList();
+                    listed = ((IEnumerable)answer["clans"]).Cast<Dictionary<string, object>>().ToList();
+                    list = listed.Select(ToClan).ToList();
                 }
                 catch (Exception ex) when (ex is WebException || ex is IOException || ex is ClanException || ex is ArgumentException || ex is InvalidOperationException || ex is InvalidCastException || ex is KeyNotFoundException)
                 {
@@ -80,6 +82,7 @@ namespace JalsaNex
                     Loaded = true;
                     Error = error;
                     if (list != null) List = list;
+                    if (list != null && Mine != null) Renew(listed);
                     RaiseChanged();
                 });
             });
@@ -127,6 +130,25 @@ namespace JalsaNex
             RaiseChanged();
         }
 
+        // The own clan as the refreshed list gives it, with the player's rank in it; a clan no
+        // longer listed, or no longer holding the player, is forgotten.
+        private void Renew(List<Dictionary<string, object>> listed)
+        {
+            var clan = listed.FirstOrDefault(c => Text(c, "id") == Mine.Clan.Id);
+            if (clan == null || !Texts(clan, "members").Contains(Mine.Name))
+            {
+                Forget();
+                return;
+            }
+            var answer = new Dictionary<string, object>
+            {
+                { "clan", clan }, { "leader", Text(clan, "leader") == Mine.Name }, { "moderator", Texts(clan, "moderators").Contains(Mine.Name) },
+                { "name", Mine.Name }, { "invite", Mine.Invite }, { "verify", Mine.Verify }
+            };
+            Mine = ToMine(answer);
+            Keep(answer);
+        }
+
         public void Forget()
         {
             key = null;
@@ -172,7 +194,7 @@ namespace JalsaNex
                     return;
                 }
                 File.WriteAllText(path, "[Clan]\r\nTag=" + Mine.Clan.Tag + "\r\nName=" + Mine.Clan.Name + "\r\nPlayer=" + Mine.Name +
-                    "\r\nMembers=" + string.Join(",", Mine.Clan.Members.ToArray()) + "\r\n", Encoding.UTF8);
+                    "\r\nMembers=" + string.Join(",", Mine.Clan.Members.ToArray()) + "\r\n", new UTF8Encoding(false));
             }
             catch (Exception) { }
         }

@@ -238,6 +238,7 @@ internal sealed class PlayView {
             if (inside != listed[i]) { insideOf[inside] = listed[i]; listed[i] = inside; }
         }
         HashSet<IPEndPoint> answered = new HashSet<IPEndPoint>();
+        int replies = 0;
         if (listed.Count > 0) {
             if (!background) launcher.OnUi(delegate {
                 launcher.Status("Asking " + listed.Count + " servers...");
@@ -246,6 +247,7 @@ internal sealed class PlayView {
                 // Both the inside and the listed outside address count as answered, so a favourite
                 // saved by its outside address is not also added below as a "No answer" row.
                 answered.Add(info.QueryAddress);
+                replies++;
                 IPEndPoint outside;
                 if (insideOf.TryGetValue(info.QueryAddress, out outside)) {
                     info.ListedAddress = outside;
@@ -265,7 +267,7 @@ internal sealed class PlayView {
             result = "Could not get the server list from " + host + " (" + masterError + ")." +
                      (favourites.Count > 0 ? " Showing your favourites." : "");
         else if (listed.Count == 0) result = host + " lists no servers.";
-        else result = answered.Count + " of " + listed.Count + " servers answered (" + fromMaster +
+        else result = replies + " of " + listed.Count + " servers answered (" + fromMaster +
                       " from " + host + ").";
         // Every shared list and flag is written here on the UI thread; the worker only fills its
         // own locals.

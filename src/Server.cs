@@ -606,6 +606,7 @@ namespace JalsaNex
 			catch (System.Net.Sockets.SocketException) { return null; }
 			catch (IOException) { return null; }
 			catch (TimeoutException) { return null; }
+			catch (InvalidDataException) { return null; }
 		}
 	}
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace JalsaNex
 {
@@ -67,16 +68,17 @@ namespace JalsaNex
             catch (UnauthorizedAccessException) { return settings; }
             foreach (var entry in ini.Entries())
             {
+                string value = Uri.UnescapeDataString(entry.Value);
                 if (entry.Section.Equals(FavouritesSection, StringComparison.OrdinalIgnoreCase))
-                    settings.Favourites.Add(entry.Key);
+                    settings.Favourites.Add(Uri.UnescapeDataString(entry.Key));
                 else if (entry.Section.Equals(PasswordsSection, StringComparison.OrdinalIgnoreCase))
-                    settings.passwords[entry.Key] = entry.Value;
+                    settings.passwords[Uri.UnescapeDataString(entry.Key)] = value;
                 else if (entry.Section.Equals(Section, StringComparison.OrdinalIgnoreCase))
                 {
                     var field = typeof(Settings).GetField(entry.Key, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                     if (field == null || field.IsInitOnly) continue;
                     // A value that does not parse keeps the default.
-                    try { field.SetValue(settings, field.FieldType == typeof(bool) ? (object)(entry.Value == "1") : Convert.ChangeType(entry.Value, field.FieldType, CultureInfo.InvariantCulture)); }
+                    try { field.SetValue(settings, field.FieldType == typeof(bool) ? (object)(value == "1") : Convert.ChangeType(value, field.FieldType, CultureInfo.InvariantCulture)); }
                     catch (FormatException) { }
                     catch (OverflowException) { }
                 }
@@ -92,10 +94,10 @@ namespace JalsaNex
             {
                 if (field.IsInitOnly) continue;
                 object value = field.GetValue(this);
-                ini.SetOrAdd(Section, field.Name, value is bool ? ((bool)value ? "1" : "0") : Convert.ToString(value, CultureInfo.InvariantCulture));
+                ini.SetOrAdd(Section, field.Name, value is bool ? ((bool)value ? "1" : "0") : Escape(Convert.ToString(value, CultureInfo.InvariantCulture)));
             }
-            foreach (var favourite in Favourites) ini.SetOrAdd(FavouritesSection, favourite, "1");
-            foreach (var pair in passwords) ini.SetOrAdd(PasswordsSection, pair.Key, pair.Value);
+            foreach (var favourite in Favourites) ini.SetOrAdd(FavouritesSection, Escape(favourite), "1");
+            foreach (var pair in passwords) ini.SetOrAdd(PasswordsSection, Escape(pair.Key), Escape(pair.Value));
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
@@ -103,6 +105,13 @@ namespace JalsaNex
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
+        }
+
+        // What the ini file would cut or change is kept as %XX, which Load undoes: '%', ';', '=',
+        // line breaks, spaces at either end and characters beyond Latin-1.
+        private static string Escape(string text)
+        {
+            return Regex.Replace(text, @"[%;=\r\n]|^\s|\s$|[\uD800-\uDBFF][\uDC00-\uDFFF]|[^\x00-\xFF]", m => Uri.EscapeDataString(m.Value));
         }
 
         public string GetServerPassword(string key)

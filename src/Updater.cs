@@ -77,6 +77,8 @@ namespace JalsaNex
             var manifest = Fetch(url, seenSerial, publicKey);
             var result = new Result { Serial = manifest.Serial };
             var files = new Dictionary<Item, byte[]>();
+            // A game file left for later keeps the seen serial, so the next run installs it.
+            string held = null;
             // Every file is fetched and checked before any is installed.
             using (var client = new WebClient())
                 foreach (var item in Outdated(manifest, game, launcherExe))
@@ -100,7 +102,7 @@ namespace JalsaNex
                     result.Waiting = "Restart the launcher to use the new version.";
                 }
                 else if (Game.IsRunning())
-                    result.Waiting = "Close IGI 2 to install " + pair.Key.Name + ".";
+                    held = "Close IGI 2 to install " + pair.Key.Name + ".";
                 else
                 {
                     string target = Target(pair.Key, game, launcherExe);
@@ -110,6 +112,11 @@ namespace JalsaNex
                     File.Move(target + ".new", target);
                     result.Done.Add(pair.Key.Name);
                 }
+            }
+            if (held != null)
+            {
+                result.Serial = seenSerial;
+                result.Waiting = held;
             }
             return result;
         }

@@ -73,6 +73,8 @@ namespace JalsaNex.Tests
                 var member = Directory(board.Url);
                 Run(member, "join", Body("invite", leader.Mine.Invite, "player", "Ann"));
                 Assert.Equal(new[] { "Bob", "Ann" }, member.Mine.Clan.Members);
+                Refresh(leader);
+                Assert.Equal(new[] { "Bob", "Ann" }, leader.Mine.Clan.Members);
 
                 ClanException refused;
                 Run(member, "kick", Body("member", "Bob"), out refused);
@@ -90,7 +92,9 @@ namespace JalsaNex.Tests
                 Assert.NotEqual(invite, leader.Mine.Invite);
                 Run(leader, "rename", Body("player", "Bobby"));
                 Run(leader, "lead", Body("member", "Ann"));
-                var clan = board.Clans.Single();
+                Refresh(member);
+                Assert.True(member.Mine.Leader);
+                var clan = member.Mine.Clan;
                 Assert.Equal("Ann", clan.Leader);
                 Assert.Equal(new[] { "Bobby" }, clan.Moderators);
                 Assert.Equal(new[] { "203.0.113.9:26001" }, clan.Servers);
@@ -98,19 +102,21 @@ namespace JalsaNex.Tests
                 Assert.Equal("iVBORw0KGgo=", clan.Logo);
 
                 leader.WriteGameFile();
-                Assert.Equal("[Clan]\r\nTag=NX\r\nName=Next\r\nPlayer=Bobby\r\nMembers=Bobby,Ann\r\n", File.ReadAllText(Path.Combine(game, ClanDirectory.GameFile)));
+                Assert.Equal(System.Text.Encoding.ASCII.GetBytes("[Clan]\r\nTag=NX\r\nName=Next\r\nPlayer=Bobby\r\nMembers=Bobby,Ann\r\n"), File.ReadAllBytes(Path.Combine(game, ClanDirectory.GameFile)));
 
                 Run(member, "kick", Body("member", "Bobby"));
                 Run(leader, "leave", Body(), out refused);
                 Assert.True(refused.NotMember);
-                leader.Forget();
+                Refresh(leader);
                 Assert.Null(leader.Mine);
                 Assert.Null(Directory(board.Url).Mine);
                 leader.WriteGameFile();
                 Assert.False(File.Exists(Path.Combine(game, ClanDirectory.GameFile)));
 
                 Run(member, "leave", Body());
-                Assert.Empty(board.Clans);
+                Refresh(member);
+                Assert.Null(member.Mine);
+                Assert.Empty(member.List);
             }
         }
 
@@ -119,13 +125,17 @@ namespace JalsaNex.Tests
         {
             var board = new ClanBoard(HttpService.FreePort());
             var clans = Directory(board.Url);
-            Run(Directory(board.Url), "create", Body("tag", "AB1", "name", "Alpha", "discord", "", "player", "Cy"));
+            var owner = Directory(board.Url);
+            Run(owner, "create", Body("tag", "AB1", "name", "Alpha", "discord", "", "player", "Cy"));
+            Run(owner, "server", Body("address", "203.0.113.9:26001"));
             Refresh(clans);
             Assert.True(clans.Loaded);
             Assert.Null(clans.Error);
             Assert.Equal("Alpha", clans.List.Single().Name);
             var server = new ServerInfo { JoinAddress = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("203.0.113.7"), 26001) };
             Assert.Null(clans.ClanOf(server));
+            server.JoinAddress = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("203.0.113.9"), 26001);
+            Assert.Equal("Alpha", clans.ClanOf(server).Name);
 
             board.Dispose();
             Refresh(clans);

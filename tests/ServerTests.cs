@@ -177,6 +177,13 @@ namespace JalsaNex.Tests
                 Assert.True(ServerListing.OnMaster(game, Listed));
                 Assert.False(ServerListing.OnMaster(game, new IPEndPoint(Listed.Address, 26002)));
             }
+            // A master that closes without a word: the answer cannot be had.
+            var silent = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            silent.BeginAcceptTcpClient(r => silent.EndAcceptTcpClient(r).Close(), null);
+            string refused = Made.Game("IGI2Patch.ini", "[MultiplayerPatch]\r\nGSMSListRequestHostName=127.0.0.1\r\nGSMSListRequestHostPort=" + ((IPEndPoint)silent.LocalEndpoint).Port + "\r\n");
+            Assert.Null(ServerListing.OnMaster(refused, Listed));
+            silent.Stop();
         }
 
         [Fact]

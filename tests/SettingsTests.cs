@@ -9,20 +9,21 @@ namespace JalsaNex.Tests
         [Fact]
         public void SavedSettingsLoadAgain()
         {
-            var settings = new Settings { Name = "Sniper", Windowed = true, UpdateSerial = 1234567890123, LastMission = 7 };
+            var settings = new Settings { Name = "Sniper", GameFolder = "/games/IGI 2;backup", Windowed = true, UpdateSerial = 1234567890123, LastMission = 7 };
             settings.Favourites.Add("203.0.113.5:26001");
-            settings.SetServerPassword("203.0.113.5:26001", "secret");
+            settings.SetServerPassword("203.0.113.5:26001", "ab;cd");
             settings.SetServerPassword("203.0.113.6:26001", "other");
             settings.ForgetServerPassword("203.0.113.6:26001");
             settings.Save();
 
             var loaded = Settings.Load();
             Assert.Equal("Sniper", loaded.Name);
+            Assert.Equal("/games/IGI 2;backup", loaded.GameFolder);
             Assert.True(loaded.Windowed);
             Assert.Equal(1234567890123, loaded.UpdateSerial);
             Assert.Equal(7, loaded.LastMission);
             Assert.Equal(new[] { "203.0.113.5:26001" }, loaded.Favourites);
-            Assert.Equal("secret", loaded.GetServerPassword("203.0.113.5:26001"));
+            Assert.Equal("ab;cd", loaded.GetServerPassword("203.0.113.5:26001"));
             Assert.False(loaded.HasServerPassword("203.0.113.6:26001"));
         }
 

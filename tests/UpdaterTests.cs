@@ -76,6 +76,15 @@ namespace JalsaNex.Tests
                 Assert.True(before.DllModified);
                 Assert.Contains("igi2_unified.dll", before.Warning());
 
+                // While the game runs, the file waits and the serial stays the seen one.
+                using (new System.Threading.Mutex(false, "InnerloopGameMUTEX"))
+                {
+                    var waiting = Updater.Run(server.Url, 40, game, Updater.LauncherExe, signer.PublicKey);
+                    Assert.Equal(40, waiting.Serial);
+                    Assert.Equal("Close IGI 2 to install Seltavo patch.", waiting.Waiting);
+                    Assert.Equal("old", File.ReadAllText(Path.Combine(game, "plugins/igi2_unified.dll")));
+                }
+
                 var result = Updater.Run(server.Url, 40, game, Updater.LauncherExe, signer.PublicKey);
                 Assert.Equal(41, result.Serial);
                 Assert.Equal(new[] { "Seltavo patch" }, result.Done);
