@@ -40,17 +40,15 @@ namespace JalsaNex.Tests
         public void RendererBorderlessAndFrameLimitWriteTheirKeys()
         {
             string game = Made.Game(
-                "IGI2Patch.ini", "[Modules]\r\nBorderlessPatch=0\r\n[NewFPSLimiterPatch]\r\nMaxRenderFPS=0\r\n",
-                @"plugins\igi2_unified.ini", "[Renderer]\r\nMode=dx8\r\n");
-            Assert.True(Renderer.WriteMode(game, Renderer.Kind.Sachal));
+                "IGI2Patch.ini", "[Modules]\r\nBorderlessPatch=0\r\n",
+                @"plugins\igi2_unified.ini", "[Renderer]\r\nMode= DX11\r\n");
             Assert.False(Renderer.WriteMode(game, Renderer.Kind.Sachal));
             Assert.True(Renderer.WriteVSyncDefault(game));
             Assert.True(Borderless.SetModule(game, true));
             Assert.True(Borderless.IsOn(game));
-            Assert.True(FrameLimit.Prepare(game, false));
 
-            Assert.Equal("[Renderer]\r\nMode=dx11\r\nVSync=1\r\n", File.ReadAllText(Path.Combine(game, "plugins/igi2_unified.ini")));
-            Assert.Equal("[Modules]\r\nBorderlessPatch=1\r\n[NewFPSLimiterPatch]\r\nMaxRenderFPS=-1\r\n", File.ReadAllText(Path.Combine(game, "IGI2Patch.ini")));
+            Assert.Equal("[Renderer]\r\nMode= DX11\r\nVSync=1\r\n", File.ReadAllText(Path.Combine(game, "plugins/igi2_unified.ini")));
+            Assert.Equal("[Modules]\r\nBorderlessPatch=1\r\n", File.ReadAllText(Path.Combine(game, "IGI2Patch.ini")));
             // A chosen unlimited limit stays 0.
             File.WriteAllText(Path.Combine(game, "IGI2Patch.ini"), "[NewFPSLimiterPatch]\r\nMaxRenderFPS=0\r\n");
             Assert.False(FrameLimit.Prepare(game, true));

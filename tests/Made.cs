@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 
 namespace JalsaNex.Tests
@@ -53,6 +54,16 @@ namespace JalsaNex.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             File.WriteAllText(full, text);
             return full;
+        }
+
+        // A zip of text files: each name, then its text.
+        public static byte[] Zip(params string[] namesAndTexts)
+        {
+            var memory = new MemoryStream();
+            using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+                for (int i = 0; i < namesAndTexts.Length; i += 2)
+                    using (var writer = new StreamWriter(zip.CreateEntry(namesAndTexts[i]).Open())) writer.Write(namesAndTexts[i + 1]);
+            return memory.ToArray();
         }
 
         // A config.qvm holding one call per array: the function, then its name arguments.

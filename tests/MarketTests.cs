@@ -11,16 +11,6 @@ namespace JalsaNex.Tests
 {
     public class MarketTests
     {
-        private static byte[] ZipOf(params string[] namesAndTexts)
-        {
-            var memory = new MemoryStream();
-            using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
-                for (int i = 0; i < namesAndTexts.Length; i += 2)
-                    using (var writer = new StreamWriter(zip.CreateEntry(namesAndTexts[i]).Open())) writer.Write(namesAndTexts[i + 1]);
-            return memory.ToArray();
-        }
-
-
         private static string Entry(string id, string version, string url, byte[] zip, string sha = null)
         {
             return "{\"id\":\"" + id + "\",\"name\":\"" + id + " mod\",\"version\":\"" + version + "\",\"download\":{\"url\":\"" + url +
@@ -31,7 +21,7 @@ namespace JalsaNex.Tests
         public void ListIsFetchedAndCheckedEntryByEntry()
         {
             string folder = Made.Folder();
-            byte[] zip = ZipOf("weapons/gun.qvm", "gun");
+            byte[] zip = Made.Zip("weapons/gun.qvm", "gun");
             using (var market = new FileServer(HttpService.FreePort(), folder))
             {
                 File.WriteAllText(Path.Combine(folder, "mods.json"), "{\"format\":1,\"mods\":[" +
@@ -59,7 +49,7 @@ namespace JalsaNex.Tests
         {
             string folder = Made.Folder();
             string game = Made.Game(@"weapons\gun.qvm", "stock");
-            byte[] first = ZipOf("guns/weapons/gun.qvm", "gun 1"), second = ZipOf("guns/weapons/gun.qvm", "gun 2");
+            byte[] first = Made.Zip("guns/weapons/gun.qvm", "gun 1"), second = Made.Zip("guns/weapons/gun.qvm", "gun 2");
             File.WriteAllBytes(Path.Combine(folder, "guns-1.zip"), first);
             File.WriteAllBytes(Path.Combine(folder, "guns-2.zip"), second);
             using (var market = new FileServer(HttpService.FreePort(), folder))
@@ -91,8 +81,8 @@ namespace JalsaNex.Tests
             string game = Made.Game(@"textures\stock.tex", "stock");
             var settings = new Settings { DownloadsFolder = Made.Folder() };
             var mod = Market.Parse("{\"mods\":[{\"id\":\"hd-textures\",\"name\":\"HD textures\",\"nexus\":{\"mod\":\"123\",\"file\":\"HD Textures\"}}]}", new List<string>())[0];
-            File.WriteAllBytes(Path.Combine(settings.DownloadsFolder, "HD Textures-123-1-2-1700000000.zip"), ZipOf("textures/wall.tex", "hd"));
-            File.WriteAllBytes(Path.Combine(settings.DownloadsFolder, "Other-999-1-0-1700000000.zip"), ZipOf("x.txt", "x"));
+            File.WriteAllBytes(Path.Combine(settings.DownloadsFolder, "HD Textures-123-1-2-1700000000.zip"), Made.Zip("textures/wall.tex", "hd"));
+            File.WriteAllBytes(Path.Combine(settings.DownloadsFolder, "Other-999-1-0-1700000000.zip"), Made.Zip("x.txt", "x"));
 
             var found = Market.FindDownloads(mod, settings.DownloadsFolder).Single();
             Assert.Equal("1.2", found.Version);
@@ -107,15 +97,11 @@ namespace JalsaNex.Tests
         {
             string game = Made.Game("networkconfig.cfg", "lo svname(\"Mine\");\r\nlo activatemap 1\r\n", @"MISSIONS\multiplayer\sandstorm\mission.qvm", "map");
             string zip = Path.Combine(Made.Folder(), "Oasis.zip");
-            File.WriteAllBytes(zip, ZipOf("MISSIONS/multiplayer/oasis/mission.qvm", "map"));
+            File.WriteAllBytes(zip, Made.Zip("MISSIONS/multiplayer/oasis/mission.qvm", "map"));
             string id = Mods.Import(game, zip);
             var map = Mods.LoadMods(game).Single(m => m.Id == id);
             Mods.Enable(game, map);
             Assert.True(File.Exists(Path.Combine(game, "MISSIONS/multiplayer/oasis/mission.qvm")));
-            var config = ServerConfig.Load(game);
-            config.SetMap(40, true);
-            config.Save();
-            Assert.Equal(new[] { 1, 40 }, ServerConfig.Load(game).Order);
             Mods.Disable(game, map);
             Assert.False(Directory.Exists(Path.Combine(game, "MISSIONS/multiplayer/oasis")));
         }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using Xunit;
 
@@ -7,15 +6,6 @@ namespace JalsaNex.Tests
 {
     public class ModsTests
     {
-        private static string Zip(params string[] namesAndTexts)
-        {
-            string path = Path.Combine(Made.Folder(), "Pack.zip");
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-                for (int i = 0; i < namesAndTexts.Length; i += 2)
-                    using (var writer = new StreamWriter(zip.CreateEntry(namesAndTexts[i]).Open())) writer.Write(namesAndTexts[i + 1]);
-            return path;
-        }
-
         [Fact]
         public void ListsModsAndPlugins()
         {
@@ -77,14 +67,17 @@ namespace JalsaNex.Tests
         public void ImportsZipsAndDllsAndRefusesEscapes()
         {
             string game = Made.Game();
-            Assert.Equal("Pack", Mods.Import(game, Zip("Pack/weapons/gun.qvm", "gun", "Pack/mod.ini", "Name=Pack")));
+            string pack = Path.Combine(Made.Folder(), "Pack.zip");
+            File.WriteAllBytes(pack, Made.Zip("Pack/weapons/gun.qvm", "gun", "Pack/mod.ini", "Name=Pack"));
+            Assert.Equal("Pack", Mods.Import(game, pack));
             Assert.Equal("gun", File.ReadAllText(Path.Combine(game, "mods/Pack/weapons/gun.qvm")));
 
             string dll = Made.Write(Made.Folder(), "tool.dll", "dll");
             Assert.Equal("tool", Mods.Import(game, dll));
             Assert.False(Mods.LoadPlugins(game).Single().Enabled);
 
-            string evil = Zip("ok.txt", "fine", "../../escape.txt", "bad");
+            string evil = Path.Combine(Made.Folder(), "Pack.zip");
+            File.WriteAllBytes(evil, Made.Zip("ok.txt", "fine", "../../escape.txt", "bad"));
             string other = Made.Game();
             Assert.Throws<ModException>(() => Mods.Import(other, evil));
             Assert.False(Directory.Exists(Path.Combine(other, "mods/Pack")));

@@ -41,10 +41,12 @@ namespace JalsaNex.Tests
         [Fact]
         public void LauncherErrorsAreAppendedToTheLog()
         {
+            if (File.Exists(Reports.LauncherErrorLog)) File.Delete(Reports.LauncherErrorLog);
             Reports.LogLauncherError(new InvalidOperationException("first failure"));
             Reports.LogLauncherError(new InvalidOperationException("second failure"));
             string log = File.ReadAllText(Reports.LauncherErrorLog);
-            Assert.True(log.IndexOf("first failure") < log.LastIndexOf("second failure"));
+            int first = log.IndexOf("first failure");
+            Assert.True(first >= 0 && first < log.LastIndexOf("second failure"));
         }
     }
 }

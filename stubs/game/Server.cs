@@ -1,9 +1,10 @@
 // The game stand-in's dedicated server mode ("serverdedicated"): it reads its session's
 // networkconfig.cfg (svname, svpassword, maxplayers, activatemap lines) and the players in the
-// session folder's players.txt (name,team,kills,deaths,ping,ip,hwid a line), answers GameSpy
-// "\status\" queries on UDP 127.0.0.1:<port>, and serves the Seltavo admin panel API on the
-// [AdminPanel] Port and Password of plugins\igi2_unified.ini. Panel commands change its own player,
-// chat, ban and map state. It runs until killed, or until the console command "quit".
+// session folder's players.txt (name,team,kills,deaths,ping,ip,hwid a line, read again when it
+// changes), answers GameSpy "\status\" queries on UDP <port> of every address, and serves the
+// Seltavo admin panel API on 127.0.0.1 at the [AdminPanel] Port and Password of
+// plugins\igi2_unified.ini. Panel commands change its own player, chat, ban and map state. It
+// runs until killed, or until the console command "quit".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -38,7 +39,9 @@ namespace Stubs.Game
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private readonly DateTime started = DateTime.UtcNow;
         private string name = "IGI 2 server", password = "", panelPassword;
-        private int port, maxPlayers = 16, map, panelPort;
+        private int port, maxPlayers = 16, map, panelPort, lastId;
+        private string roster;
+        private HashSet<string> seen = new HashSet<string>();
         private volatile bool stopping;
 
         public static int Run(string[] args)
@@ -72,18 +75,8 @@ namespace Stubs.Game
                     else if (key == "maxplayers" && number.Length > 0) maxPlayers = int.Parse(number, CultureInfo.InvariantCulture);
                     else if (key == "activatemap" && number.Length > 0) { rotation.Add(int.Parse(number, CultureInfo.InvariantCulture)); active.Add(rotation[rotation.Count - 1]); }
                 }
-            string roster = Path.Combine(session, "players.txt");
-            if (File.Exists(roster))
-                foreach (var line in File.ReadAllLines(roster))
-                {
-                    var f = line.Split(',');
-                    if (f.Length < 7) continue;
-                    players.Add(new Player
-                    {
-                        Id = players.Count + 1, Name = f[0], Team = int.Parse(f[1]), Kills = int.Parse(f[2]), Deaths = int.Parse(f[3]),
-                        Ping = int.Parse(f[4]), Address = f[5], Hwid = f[6]
-                    });
-                }
+            roster = Path.Combine(session, "players.txt");
+            Roster();
             string ini = Path.Combine("plugins", "igi2_unified.ini");
             string section = "";
             if (File.Exists(ini))
@@ -99,9 +92,32 @@ namespace Stubs.Game
                 }
         }
 
+        // players.txt read again: a name it gains is a player joining, a name it loses one leaving.
+        private void Roster()
+        {
+            string[] lines;
+            try { lines = File.Exists(roster) ? File.ReadAllLines(roster) : new string[0]; }
+            catch (IOException) { return; }
+            var listed = lines.Select(line => line.Split(',')).Where(f => f.Length >= 7).ToList();
+            var names = new HashSet<string>(listed.Select(f => f[0]));
+            lock (gate)
+            {
+                players.RemoveAll(p => seen.Contains(p.Name) && !names.Contains(p.Name));
+                foreach (var f in listed.Where(f => !seen.Contains(f[0])))
+                    players.Add(new Player
+                    {
+                        Id = ++lastId, Name = f[0], Team = int.Parse(f[1]), Kills = int.Parse(f[2]), Deaths = int.Parse(f[3]),
+                        Ping = int.Parse(f[4]), Address = f[5], Hwid = f[6]
+                    });
+            }
+            seen = names;
+        }
+
         private int Serve()
         {
-            var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+            // On every address of the machine, as the game does: the launcher asks an own server by
+            // the machine's own address.
+            var udp = new UdpClient(new IPEndPoint(IPAddress.Any, port));
             new Thread(() => Status(udp)) { IsBackground = true }.Start();
             HttpListener panel = null;
             if (panelPort > 0 && !string.IsNullOrEmpty(panelPassword))
@@ -111,7 +127,11 @@ namespace Stubs.Game
                 panel.Start();
                 new Thread(() => Panel(panel)) { IsBackground = true }.Start();
             }
-            while (!stopping) Thread.Sleep(100);
+            while (!stopping)
+            {
+                Thread.Sleep(100);
+                Roster();
+            }
             udp.Close();
             if (panel != null) panel.Stop();
             return 0;
