@@ -157,6 +157,7 @@ namespace JalsaNex
         private void Save()
         {
             var touched = new HashSet<IniFile>();
+            var passed = new List<SettingRow>();
             foreach (var row in rows)
             {
                 if (!row.Changed) continue;
@@ -168,7 +169,13 @@ namespace JalsaNex
                     Dialog.Show(this, "Not saved", row.Key + ": no line breaks or semicolons.");
                     return;
                 }
-                row.File.Set(row.Section, row.Key, value);
+                passed.Add(row);
+            }
+            // Set only once every changed row has passed, so a refused save leaves no value in
+            // the files held in memory.
+            foreach (var row in passed)
+            {
+                row.File.Set(row.Section, row.Key, row.Value.Trim());
                 touched.Add(row.File);
             }
             try

@@ -678,10 +678,12 @@ namespace JalsaNex
                     // each button its own slot.
                     int index = slot;
                     button.Click += delegate { StartCapture(button, action, index); };
-                    button.MouseRightButtonUp += delegate(object sender, MouseButtonEventArgs e)
+                    // On the press, as the capture binds on the press: the release that follows
+                    // a right-button binding then finds no handler on the rebuilt button.
+                    button.MouseRightButtonDown += delegate(object sender, MouseButtonEventArgs e)
                     {
                         // Clears only when no capture is running; during one, the preview handler
-                        // has already taken the click.
+                        // has already taken the press.
                         if (capturing == null) { SetKey(action, index, null); e.Handled = true; }
                     };
                     Grid.SetColumn(button, slot == 0 ? 1 : 3);

@@ -85,7 +85,8 @@ public static class FrameLimit
                 // changed.
                 SetVSyncOff(ini);
                 ini.Save();
-                return rate.ToString(CultureInfo.InvariantCulture) + " FPS, v-sync off: the screen has no " + rate.ToString(CultureInfo.InvariantCulture) + " Hz";
+                // The note names the limit as it now stands.
+                return (!unlimitedChosen && !capped ? rate.ToString(CultureInfo.InvariantCulture) : "unlimited") + " FPS, v-sync off: the screen has no " + rate.ToString(CultureInfo.InvariantCulture) + " Hz";
             }
             string limit = ini.Get(Section, Key);
             int lim;

@@ -522,7 +522,7 @@ namespace JalsaNex
             // The null placeholder and the new waiting list together mark this key as in flight.
             // Later requests for it then queue their callback instead of starting another read.
             pictures[key] = null;
-            waiting[key] = new List<Action> { () => ready(pictures[key]) };
+            List<Action> mine = waiting[key] = new List<Action> { () => ready(pictures[key]) };
             // The folder is taken on the UI thread now, so the worker reads from the folder that
             // was current when the picture was asked for.
             string game = launcher.GameFolder;
@@ -545,8 +545,8 @@ namespace JalsaNex
                 {
                     List<Action> list;
                     // GameFolderChanged clears the waiting lists, so a load started for the old
-                    // folder is dropped here.
-                    if (!waiting.TryGetValue(key, out list)) return; // folder changed
+                    // folder is dropped here, also when a new load of the key made a list anew.
+                    if (!waiting.TryGetValue(key, out list) || list != mine) return; // folder changed
                     waiting.Remove(key);
                     if (key.StartsWith("hero:", StringComparison.Ordinal)) // only the last one asked for stays
                         Xaml.KeepOnly(pictures, k => k.StartsWith("hero:", StringComparison.Ordinal), key);

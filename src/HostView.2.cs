@@ -1489,6 +1489,10 @@ namespace JalsaNex
             {
                 // a lease that runs out closes itself in an hour anyway
             }
+            catch (SocketException)
+            {
+                // nor may a router that no longer answers end the launcher on this pool thread
+            }
         }
 
         // 10/8, 172.16/12, 192.168/16 and the shared 100.64/10 are what a NAT box hands out;

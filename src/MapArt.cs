@@ -133,6 +133,9 @@ namespace JalsaNex
 
             // Stays null when a read or decode throws one of the exceptions caught below.
             BitmapSource picture = null;
+            // Set only when the reads finish and find no image, so a failed read or decode is
+            // tried again.
+            bool missing = false;
             try
             {
                 // The archive entry wins. Two digits are used, so number 3 asks for
@@ -144,6 +147,7 @@ namespace JalsaNex
                 // Also the fallback when the archive is absent or has no such entry.
                 if (data == null && File.Exists(file)) data = File.ReadAllBytes(file);
                 if (data != null) picture = Decode(data, width);
+                missing = data == null;
             }
             catch (IOException) { }
             catch (System.UnauthorizedAccessException) { }
@@ -152,8 +156,8 @@ namespace JalsaNex
 
             lock (Gate)
             {
-                if (picture == null) Missing.Add(key);
-                else Remember(key, picture);
+                if (missing) Missing.Add(key);
+                else if (picture != null) Remember(key, picture);
             }
             return picture;
         }
@@ -165,6 +169,8 @@ namespace JalsaNex
             // An estimate of the decoded size, rounding bits up to whole bytes, e.g. 720 × 540 at
             // 32 bpp = 1,555,200 bytes. The 24 MiB limit then holds about 16 of those.
             long bytes = (long)picture.PixelWidth * picture.PixelHeight * ((picture.Format.BitsPerPixel + 7) / 8);
+            // A key another thread decoded and cached meanwhile is counted and queued once.
+            if (Cache.ContainsKey(key)) return;
             Cache[key] = picture;
             CacheSizes[key] = bytes;
             cacheTotal += bytes;
@@ -216,6 +222,9 @@ namespace JalsaNex
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (BinaryReader reader = new BinaryReader(stream))
             {
+                // The index of this archive, taken under the lock, so a Clear or another archive's
+                // read on another thread cannot change it under this lookup.
+                Dictionary<string, long[]> index;
                 lock (Gate)
                 {
                     // The index is matched by path string alone. A file rewritten at the same path
@@ -225,11 +234,12 @@ namespace JalsaNex
                         archive = Index(reader);
                         indexedArchive = path;
                     }
+                    index = archive;
                 }
                 long[] entry;
                 // Names are looked up lower-cased, as Index stores them. The 64 MiB cap keeps the
                 // length within an int before it is allocated.
-                if (archive == null || !archive.TryGetValue(name.ToLowerInvariant(), out entry) || entry[1] > 64L * 1024 * 1024)
+                if (index == null || !index.TryGetValue(name.ToLowerInvariant(), out entry) || entry[1] > 64L * 1024 * 1024)
                     return null;
                 stream.Position = entry[0];
                 return reader.ReadBytes((int)entry[1]);
@@ -474,9 +484,10 @@ namespace JalsaNex
                 };
                 row.Art = Picture(mission, RowPictureWidth, delegate
                 {
-                    // Updates the rows of this listing that share the map's folder. The brush is
-                    // already stored when ready runs.
-                    foreach (MapRow r in rows)
+                    // Updates the rows listed now that share the map's folder, so a listing built
+                    // while the picture decoded gets it too. The brush is already stored when
+                    // ready runs.
+                    foreach (MapRow r in (List<MapRow>)grid.ItemsSource)
                         if (Key(r.Mission) == Key(mission)) r.Art = pictures[Key(mission) + "@" + RowPictureWidth.ToString(CultureInfo.InvariantCulture)];
                 });
                 rows.Add(row);

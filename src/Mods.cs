@@ -555,8 +555,9 @@ namespace JalsaNex
             }
 
             // TrimEnd lets a folder given as "C:\dl\BigMap\" still give "BigMap"; "BigMap.zip"
-            // also gives "BigMap".
-            string name = Path.GetFileNameWithoutExtension(source.TrimEnd('\\'));
+            // also gives "BigMap", while a folder keeps a dot in its name ("BigMap.v2").
+            string name = Directory.Exists(source) ? Path.GetFileName(source.TrimEnd('\\'))
+                : Path.GetFileNameWithoutExtension(source.TrimEnd('\\'));
             string target = Path.Combine(ModsRoot(game), name);
             if (name.StartsWith("_") || name.StartsWith("."))
                 throw new ModException("Mod names cannot start with _ or a dot.");

@@ -38,14 +38,14 @@ namespace JalsaNex
                 request.ContentLength = data.Length;
                 using (System.IO.Stream stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
-                    return Result(response.GetResponseStream());
+                    return Result(response.GetResponseStream(), "unexpected reply");
             }
             catch (WebException ex)
             {
                 // A refusal still carries the server's reason in its body.
                 if (ex.Response is HttpWebResponse)
                 {
-                    string reason = Result(((HttpWebResponse)ex.Response).GetResponseStream());
+                    string reason = Result(((HttpWebResponse)ex.Response).GetResponseStream(), null);
                     // A body with no readable JSON gives null here, and the transport message is
                     // used instead.
                     if (reason != null) return reason;
@@ -54,7 +54,9 @@ namespace JalsaNex
             }
             catch (Exception ex) { return ex.Message; }
         }
-        private static string Result(System.IO.Stream body)
+        // unreadable is what a body with no readable JSON, or an ok that is not a boolean, gives:
+        // a reason after a success status, null after a refusal so its transport message stands.
+        private static string Result(System.IO.Stream body, string unreadable)
         {
             try
             {
@@ -69,7 +71,7 @@ namespace JalsaNex
                     return result.ContainsKey("error") ? Convert.ToString(result["error"]) : "refused";
                 }
             }
-            catch { return null; }
+            catch { return unreadable; }
         }
     }
 }

@@ -107,10 +107,11 @@ namespace JalsaNex {
         void Deliver(byte[] buffer,int n){
             // 'D' from the relay: player IPv4 at 1-4, port at 5-6, payload from 7.
             IPAddress address=new IPAddress(new byte[]{buffer[1],buffer[2],buffer[3],buffer[4]});int port=Read16(buffer,5);
-            if(banned.Contains(address.ToString()))return;
             long key=((long)Read32(buffer,1)<<16)|(uint)port;
             Peer peer;
             lock(gate){
+                // Read under the lock that Ban writes it under.
+                if(banned.Contains(address.ToString()))return;
                 if(!peers.TryGetValue(key,out peer)){
                     Socket local=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
                     // An ephemeral port on the server's address, so the server sees each player as
@@ -214,7 +215,8 @@ namespace JalsaNex {
             Send(packet);
             answered=waiting.WaitOne(timeoutMs);
             lock(gate){
-                probes.Remove(id);
+                // Out of probes, Read can no longer set it, so it is closed here.
+                probes.Remove(id);waiting.Close();
                 bool answer;
                 if(answered&&probeResults.TryGetValue(id,out answer)){probeResults.Remove(id);return answer;}
             }
