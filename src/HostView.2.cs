@@ -1491,7 +1491,7 @@ namespace JalsaNex
             }
             catch (SocketException)
             {
-                // nor may a router that no longer answers end the launcher on this pool thread
+                // a router that no longer answers; a throw on this pool thread would end the launcher
             }
         }
 
