@@ -127,8 +127,8 @@ namespace JalsaNex
 			{
 				this.statusText.Text = text;
 			};
-			this.launcher.FolderChanged += new Action(this.GameFolderChanged);
-			this.launcher.GameCrashed += new Action<CrashInfo>(this.GameCrashed);
+			this.launcher.FolderChanged += this.GameFolderChanged;
+			this.launcher.GameCrashed += this.GameCrashed;
 			this.page = Xaml.Find<ContentControl>(this.root, "Page");
 			this.nameBox = Xaml.Find<TextBox>(this.root, "NameBox");
 			this.windowedBox = Xaml.Find<CheckBox>(this.root, "WindowedBox");
@@ -159,29 +159,29 @@ namespace JalsaNex
 			this.tabControls = Xaml.Find<RadioButton>(this.root, "TabControls");
 			// PlayView receives delegates, so the name and window mode are read at the time they
 			// are used, not captured now.
-			this.play = new PlayView(this.launcher, new Func<string>(this.PlayerName), new Func<bool>(this.Windowed));
+			this.play = new PlayView(this.launcher, this.PlayerName, this.Windowed);
 			this.clans = new ClanDirectory(this.launcher);
 			this.play.SetClans(this.clans);
-			this.clansView = new ClansView(this.launcher, this.clans, () => this.nameBox.Text, new Func<string>(this.OwnServer));
-			this.clans.Changed += new Action(this.ShowClanTag);
-			this.launcher.GameStarting += new Action(this.PrepareGame);
+			this.clansView = new ClansView(this.launcher, this.clans, () => this.nameBox.Text, this.OwnServer);
+			this.clans.Changed += this.ShowClanTag;
+			this.launcher.GameStarting += this.PrepareGame;
 			this.clanTagText.MouseLeftButtonUp += delegate(object a, MouseButtonEventArgs b)
 			{
 				this.navClans.IsChecked = true;
 			};
 			this.market = new MarketView(this.launcher);
 			this.mods = new ModsView(this.launcher);
-			this.maps = new MapsView(this.launcher, new Func<bool>(this.Windowed), delegate(string map)
+			this.maps = new MapsView(this.launcher, this.Windowed, delegate(string map)
 			{
 				this.OpenTab("TabServers");
 				this.play.Search(map);
 			});
-			this.config = new ConfigView(this.launcher, new Func<bool>(this.Windowed), ConfigView.Page.Game);
-			this.graphicsPage = new ConfigView(this.launcher, new Func<bool>(this.Windowed), ConfigView.Page.Graphics);
-			this.controlsPage = new ConfigView(this.launcher, new Func<bool>(this.Windowed), ConfigView.Page.Controls);
+			this.config = new ConfigView(this.launcher, this.Windowed, ConfigView.Page.Game);
+			this.graphicsPage = new ConfigView(this.launcher, this.Windowed, ConfigView.Page.Graphics);
+			this.controlsPage = new ConfigView(this.launcher, this.Windowed, ConfigView.Page.Controls);
 			this.host = new HostView(this.launcher, this.clans);
 			this.reports = new ReportsView(this.launcher);
-			this.home = new HomeView(this.launcher, this.play, new Func<bool>(this.Windowed), new Action(this.StartGame), new Action<string>(this.OpenTab), delegate(ServerInfo info)
+			this.home = new HomeView(this.launcher, this.play, this.Windowed, this.StartGame, this.OpenTab, delegate(ServerInfo info)
 			{
 				this.OpenTab("TabServers");
 				this.play.Pick(info);
@@ -194,14 +194,14 @@ namespace JalsaNex
 			{
 				this.ShowServersTab();
 			};
-			string[] array = new string[]
+			string[] serverTabNames = new string[]
 			{
 				"TabServers",
 				"TabHost"
 			};
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < serverTabNames.Length; i++)
 			{
-				Xaml.Find<RadioButton>(this.root, array[i]).Checked += delegate(object a, RoutedEventArgs b)
+				Xaml.Find<RadioButton>(this.root, serverTabNames[i]).Checked += delegate(object a, RoutedEventArgs b)
 				{
 					// If the section is already checked, checking it again raises no Checked
 					// event, so the tab is shown directly. Otherwise checking the section raises
@@ -227,16 +227,16 @@ namespace JalsaNex
 				this.clansView.Activate();
 				this.Show(this.clansView.Root);
 			};
-			string[] array2 = new string[]
+			string[] settingsTabNames = new string[]
 			{
 				"TabGame",
 				"TabGraphics",
 				"TabControls",
 				"TabReports"
 			};
-			for (int j = 0; j < array2.Length; j++)
+			for (int j = 0; j < settingsTabNames.Length; j++)
 			{
-				Xaml.Find<RadioButton>(this.root, array2[j]).Checked += delegate(object a, RoutedEventArgs b)
+				Xaml.Find<RadioButton>(this.root, settingsTabNames[j]).Checked += delegate(object a, RoutedEventArgs b)
 				{
 					if (this.navSettings.IsChecked == true)
 					{
@@ -246,15 +246,15 @@ namespace JalsaNex
 					this.navSettings.IsChecked = true;
 				};
 			}
-			string[] array3 = new string[]
+			string[] modsTabNames = new string[]
 			{
 				"TabMods",
 				"TabMarket",
 				"TabMaps"
 			};
-			for (int k = 0; k < array3.Length; k++)
+			for (int k = 0; k < modsTabNames.Length; k++)
 			{
-				Xaml.Find<RadioButton>(this.root, array3[k]).Checked += delegate(object a, RoutedEventArgs b)
+				Xaml.Find<RadioButton>(this.root, modsTabNames[k]).Checked += delegate(object a, RoutedEventArgs b)
 				{
 					if (this.navMods.IsChecked == true)
 					{
@@ -301,17 +301,17 @@ namespace JalsaNex
 				{
 					return;
 				}
-				int num = this.nameBox.CaretIndex;
+				int caret = this.nameBox.CaretIndex;
 				// Count the brackets before the caret so the caret can be moved back by that many.
 				// For "ab[c" with the caret at 3, one bracket precedes it, so the caret lands at 2
 				// in "abc".
-				int num2 = text.Substring(0, Math.Min(num, text.Length)).Count((char c) => c == '[' || c == ']');
+				int brackets = text.Substring(0, Math.Min(caret, text.Length)).Count((char c) => c == '[' || c == ']');
 				// Assigning Text raises TextChanged again. That second pass finds no brackets and
 				// returns early, after restarting the rename timer once more.
 				this.nameBox.Text = text.Replace("[", "").Replace("]", "");
-				this.nameBox.CaretIndex = Math.Max(0, Math.Min(num - num2, this.nameBox.Text.Length));
+				this.nameBox.CaretIndex = Math.Max(0, Math.Min(caret - brackets, this.nameBox.Text.Length));
 			};
-			this.windowedBox.IsChecked = new bool?(settings.Windowed);
+			this.windowedBox.IsChecked = settings.Windowed;
 			base.Loaded += delegate(object a, RoutedEventArgs b)
 			{
 				if (settings.GraphicsFix && !GraphicsFix.Cached)
@@ -348,7 +348,6 @@ namespace JalsaNex
 
 		private static ImageSource LoadAppIcon()
 		{
-			BitmapSource result;
 			try
 			{
 				// Any failure, or a missing icon, yields null and leaves the window without a
@@ -357,21 +356,17 @@ namespace JalsaNex
 				{
 					if (icon == null)
 					{
-						result = null;
+						return null;
 					}
-					else
-					{
-						BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-						bitmapSource.Freeze();
-						result = bitmapSource;
-					}
+					BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+					bitmapSource.Freeze();
+					return bitmapSource;
 				}
 			}
 			catch
 			{
-				result = null;
+				return null;
 			}
-			return result;
 		}
 
 		private void CheckUpdates(Settings settings)
@@ -409,16 +404,16 @@ namespace JalsaNex
 				{
 					// An integrity warning takes the status line over the "Update available" text.
 					// The update button is still shown either way.
-					string text = (Integrity.Last != null) ? Integrity.Last.Warning() : null;
-					if (text != null)
+					string warning = (Integrity.Last != null) ? Integrity.Last.Warning() : null;
+					if (warning != null)
 					{
-						this.launcher.Status(text);
+						this.launcher.Status(warning);
 					}
 					if (result != null && result.Items.Count > 0)
 					{
 						this.updateButton.Visibility = Visibility.Visible;
 						this.updateButton.Content = "Update (" + string.Join(", ", result.Items.ToArray()) + ")";
-						if (text == null)
+						if (warning == null)
 						{
 							this.launcher.Status("Update available: " + string.Join(", ", result.Items.ToArray()) + ".");
 							return;
@@ -510,8 +505,8 @@ namespace JalsaNex
 		public void JoinLink(string link)
 		{
 			// Links that yield no address are ignored without restoring the window.
-			string text = Links.Address(link);
-			if (text == null)
+			string address = Links.Address(link);
+			if (address == null)
 			{
 				return;
 			}
@@ -521,7 +516,7 @@ namespace JalsaNex
 			}
 			this.Activate();
 			this.OpenTab("TabServers");
-			this.play.JoinAddress(text);
+			this.play.JoinAddress(address);
 		}
 
 		private void RegisterLinks()
@@ -546,7 +541,7 @@ namespace JalsaNex
 		/// </summary>
 		public object Find(string name)
 		{
-			foreach (FrameworkElement frameworkElement in new FrameworkElement[]
+			foreach (FrameworkElement view in new FrameworkElement[]
 			{
 				this.root,
 				this.home.Root,
@@ -562,10 +557,10 @@ namespace JalsaNex
 				this.clansView.Root
 			})
 			{
-				object obj = frameworkElement.FindName(name);
-				if (obj != null)
+				object found = view.FindName(name);
+				if (found != null)
 				{
-					return obj;
+					return found;
 				}
 			}
 			return null;
@@ -642,18 +637,17 @@ namespace JalsaNex
 
 		private void OpenTab(string tab)
 		{
-			string a = tab;
-			if (a == "TabServers" || a == "TabHost")
+			if (tab == "TabServers" || tab == "TabHost")
 			{
-				this.OpenTab(tab, this.navMultiplayer, new Action(this.ShowServersTab));
+				this.OpenTab(tab, this.navMultiplayer, this.ShowServersTab);
 				return;
 			}
-			if (a == "TabMods" || a == "TabMarket" || a == "TabMaps")
+			if (tab == "TabMods" || tab == "TabMarket" || tab == "TabMaps")
 			{
-				this.OpenTab(tab, this.navMods, new Action(this.ShowModsTab));
+				this.OpenTab(tab, this.navMods, this.ShowModsTab);
 				return;
 			}
-			this.OpenTab(tab, this.navSettings, new Action(this.ShowSettingsTab));
+			this.OpenTab(tab, this.navSettings, this.ShowSettingsTab);
 		}
 
 		/// <summary>
@@ -855,34 +849,34 @@ namespace JalsaNex
 			string tag = this.clans.Tag;
 			this.clanTagText.Text = ((tag == null) ? "" : ("[" + tag + "]"));
 			this.clanTagText.Visibility = ((tag == null) ? Visibility.Collapsed : Visibility.Visible);
-			Brush imageBrush = (this.clans.Mine == null) ? null : this.clans.Logo(this.clans.Mine.Clan);
-			this.avatarLogo.Background = imageBrush;
-			this.avatarLogo.Visibility = ((imageBrush != null) ? Visibility.Visible : Visibility.Collapsed);
-			Xaml.Find<TextBlock>(this.root, "AvatarGlyph").Visibility = ((imageBrush != null) ? Visibility.Collapsed : Visibility.Visible);
-			string text = Clans.BaseName(tag, this.nameBox.Text);
+			Brush logo = (this.clans.Mine == null) ? null : this.clans.Logo(this.clans.Mine.Clan);
+			this.avatarLogo.Background = logo;
+			this.avatarLogo.Visibility = ((logo != null) ? Visibility.Visible : Visibility.Collapsed);
+			Xaml.Find<TextBlock>(this.root, "AvatarGlyph").Visibility = ((logo != null) ? Visibility.Collapsed : Visibility.Visible);
+			string name = Clans.BaseName(tag, this.nameBox.Text);
 			// The length limit depends on the clan tag and the registered name. Text over the
 			// limit is cut, and trailing spaces are trimmed.
 			this.nameBox.MaxLength = Clans.MaxBaseName(tag, (this.clans.Mine == null) ? null : this.clans.Mine.Name);
-			if (text.Length > this.nameBox.MaxLength)
+			if (name.Length > this.nameBox.MaxLength)
 			{
-				text = text.Substring(0, this.nameBox.MaxLength).TrimEnd(new char[0]);
+				name = name.Substring(0, this.nameBox.MaxLength).TrimEnd();
 			}
 			// Assigning only on a change avoids a TextChanged event that would restart the rename
 			// timer.
-			if (this.nameBox.Text != text)
+			if (this.nameBox.Text != name)
 			{
-				this.nameBox.Text = text;
+				this.nameBox.Text = name;
 			}
 		}
 
 		private void PrepareGame()
 		{
-			string text = this.PlayerName();
+			string name = this.PlayerName();
 			// A config that cannot be written does not stop the launch. The game then uses
 			// whatever name it already had.
 			try
 			{
-				Game.SetConfiguredName(this.launcher.GameFolder, text);
+				Game.SetConfiguredName(this.launcher.GameFolder, name);
 			}
 			catch (IOException)
 			{
@@ -905,9 +899,9 @@ namespace JalsaNex
 			{
 				return;
 			}
-			string text = Clans.BaseName(mine.Clan.Tag, this.PlayerName());
+			string name = Clans.BaseName(mine.Clan.Tag, this.PlayerName());
 			// Nothing is sent for an empty name or one equal to the registered name.
-			if (text.Length == 0 || text == Clans.BaseName(mine.Clan.Tag, mine.Name))
+			if (name.Length == 0 || name == Clans.BaseName(mine.Clan.Tag, mine.Name))
 			{
 				return;
 			}
@@ -916,7 +910,7 @@ namespace JalsaNex
 			{
 				{
 					"player",
-					text
+					name
 				}
 			}, delegate(Dictionary<string, object> answer)
 			{
@@ -934,17 +928,17 @@ namespace JalsaNex
 
 		private static string Versions(string game)
 		{
-			string text = Path.Combine(game, "plugins\\igi2_unified.dll");
-			string text2 = File.Exists(text) ? Mods.SeltavoVersion(text) : null;
-			string text3 = Game.ExeVersion(game);
+			string plugin = Path.Combine(game, "plugins\\igi2_unified.dll");
+			string seltavo = File.Exists(plugin) ? Mods.SeltavoVersion(plugin) : null;
+			string exe = Game.ExeVersion(game);
 			// For exe version "1.0" and a plugin with an empty version, this gives "IGI 2 1.0
 			// Seltavo patch". Without the plugin file it gives "IGI 2 1.0".
-			string text4 = (text3.Length > 0) ? ("IGI 2 " + text3) : "";
-			if (text2 != null)
+			string versions = (exe.Length > 0) ? ("IGI 2 " + exe) : "";
+			if (seltavo != null)
 			{
-				text4 = text4 + ((text4.Length > 0) ? "   " : "") + "Seltavo " + ((text2.Length > 0) ? text2 : "patch");
+				versions = versions + ((versions.Length > 0) ? "   " : "") + "Seltavo " + ((seltavo.Length > 0) ? seltavo : "patch");
 			}
-			return text4;
+			return versions;
 		}
 
 		private void GameCrashed(CrashInfo crash)
