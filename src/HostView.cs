@@ -398,7 +398,7 @@ namespace JalsaNex
             }
             else if (!int.TryParse(portBox.Text, NumberStyles.None, CultureInfo.InvariantCulture, out port) || port <= 0 || port > 65535)
             {
-                port = 26001;
+                port = Game.DefaultServerPort;
             }
             string address = port.ToString(CultureInfo.InvariantCulture);
 
@@ -502,7 +502,7 @@ namespace JalsaNex
             };
 
             bool hasPanel = ServerSetup.HasPanel(folder);
-            int panelPort = 26180;
+            int panelPort = PanelClient.DefaultPort;
             string panelSecret = null;
 
             Process process;
@@ -588,7 +588,7 @@ namespace JalsaNex
                 // a plain number.
                 if (ini == null || !int.TryParse(ini.Get("AdminPanel", "Port") ?? "", NumberStyles.None, CultureInfo.InvariantCulture, out port))
                 {
-                    port = 26180;
+                    port = PanelClient.DefaultPort;
                 }
                 panel = new PanelClient("127.0.0.1", port);
                 panelPassword = ini == null ? null : ini.Get("AdminPanel", "Password");
@@ -615,7 +615,7 @@ namespace JalsaNex
             }
             if (address.IndexOf(':') < 0)
             {
-                address += ":" + 26180.ToString(CultureInfo.InvariantCulture);
+                address += ":" + PanelClient.DefaultPort.ToString(CultureInfo.InvariantCulture);
             }
 
             IPEndPoint end = Game.ParseAddress(address);

@@ -46,31 +46,31 @@ public static class Missions {
    || instructionsOffset + dataLength > qvm.Length || litOffset + litLength > qvm.Length) return null;
   var literals = new List<string>();
   for (int i = 0; i < dataLength / 4; ++i) {
-   int o = dataOffset + BitConverter.ToInt32(qvm, instructionsOffset + i * 4);
-   if (o < 0 || o >= qvm.Length) return null;
-   int z = Array.IndexOf(qvm, (byte)0, o);
-   literals.Add(System.Text.Encoding.GetEncoding(28591).GetString(qvm, o, (z < 0 ? qvm.Length : z) - o));
+   int start = dataOffset + BitConverter.ToInt32(qvm, instructionsOffset + i * 4);
+   if (start < 0 || start >= qvm.Length) return null;
+   int end = Array.IndexOf(qvm, (byte)0, start);
+   literals.Add(System.Text.Encoding.GetEncoding(28591).GetString(qvm, start, (end < 0 ? qvm.Length : end) - start));
   }
   // Only the first record that passes the checks is used. Records with 13 to 32 arguments are
   // needed because index 12 is read.
   for (int i = litOffset; i + 5 <= litOffset + litLength; ++i) if (qvm[i] == 7) {
-   int arg = BitConverter.ToInt32(qvm, i + 1);
-   if (arg < 13 || arg > 32 || i + 5 + arg * 4 > litOffset + litLength) continue;
-   var v = new object[arg];
-   for (int a = 0; a < arg; ++a) {
+   int argCount = BitConverter.ToInt32(qvm, i + 1);
+   if (argCount < 13 || argCount > 32 || i + 5 + argCount * 4 > litOffset + litLength) continue;
+   var args = new object[argCount];
+   for (int a = 0; a < argCount; ++a) {
     int p = litOffset + BitConverter.ToInt32(qvm, i + 5 + a * 4);
     // One argument pointer outside the block rejects the whole file. The byte after the pointer
     // must fit too.
     if (p < litOffset || p + 1 >= litOffset + litLength) return null;
     switch (qvm[p]) {
-     case 9: v[a] = (int)qvm[p + 1]; break;
-     case 21: v[a] = 0; break;
-     case 22: v[a] = 1; break;
-     case 15: v[a] = qvm[p + 1] < literals.Count ? literals[qvm[p + 1]] : null; break;
+     case 9: args[a] = (int)qvm[p + 1]; break;
+     case 21: args[a] = 0; break;
+     case 22: args[a] = 1; break;
+     case 15: args[a] = qvm[p + 1] < literals.Count ? literals[qvm[p + 1]] : null; break;
     }
    }
-   if (!(v[0] is int) || !(v[5] is string)) return null;
-   return new MissionInfo { Id = (int)v[0], Name = (string)v[5], Description = v[6] as string ?? "", Area = (v[11] as string ?? "").ToLowerInvariant(), FolderName = (v[12] as string ?? "").ToLowerInvariant() };
+   if (!(args[0] is int) || !(args[5] is string)) return null;
+   return new MissionInfo { Id = (int)args[0], Name = (string)args[5], Description = args[6] as string ?? "", Area = (args[11] as string ?? "").ToLowerInvariant(), FolderName = (args[12] as string ?? "").ToLowerInvariant() };
   }
   return null;
  }
@@ -86,17 +86,17 @@ public static class Missions {
    string type = System.Text.Encoding.ASCII.GetString(res, p, 4);
    int entrySize = BitConverter.ToInt32(res, p + 4), recordSize = BitConverter.ToInt32(res, p + 12);
    if (entrySize < 0 || p + 16 + entrySize > res.Length) break;
-   int z = Array.IndexOf(res, (byte)0, p + 16, entrySize), n = (z < 0 ? p + 16 + entrySize : z) - (p + 16);
+   int end = Array.IndexOf(res, (byte)0, p + 16, entrySize), length = (end < 0 ? p + 16 + entrySize : end) - (p + 16);
    if (type == "NAME") {
-    key = System.Text.Encoding.ASCII.GetString(res, p + 16, n);
+    key = System.Text.Encoding.ASCII.GetString(res, p + 16, length);
     // Drops everything up to the first ':' and then up to the first '/'. With no match IndexOf
     // gives -1, so the whole string is kept. Example: "a:b/c" becomes "c".
     key = key.Substring(key.IndexOf(':') + 1); key = key.Substring(key.IndexOf('/') + 1);
    } else if (type == "CSTR" && key != null) {
     string value;
     // Strict UTF-8 throws on bad bytes, so such entries are decoded as code page 1252.
-    try { value = new System.Text.UTF8Encoding(false, true).GetString(res, p + 16, n); }
-    catch (ArgumentException) { value = System.Text.Encoding.GetEncoding(1252).GetString(res, p + 16, n); }
+    try { value = new System.Text.UTF8Encoding(false, true).GetString(res, p + 16, length); }
+    catch (ArgumentException) { value = GameSpy.Text.GetString(res, p + 16, length); }
     // Clearing the key ties each CSTR only to the NAME just before it.
     texts[key] = value; key = null;
    }

@@ -651,7 +651,7 @@ internal sealed class PlayView {
         text = (text ?? "").Trim();
         if (text.Length == 0) return null;
         return ParseIp(text.IndexOf(':') >= 0 ? text :
-            text + ":" + 26001.ToString(CultureInfo.InvariantCulture));
+            text + ":" + Game.DefaultServerPort.ToString(CultureInfo.InvariantCulture));
     }
 
     private void ShowSavedPassword(string text) {

@@ -22,7 +22,7 @@ namespace JalsaNex
 
 		public string Name = "IGI 2 server";
 		public string Password = "";        // empty = no password
-		public int Port = 26001;
+		public int Port = Game.DefaultServerPort;
 		public int MaxPlayers = 16;
 		public bool Public = true;          // list it on the master server so it shows in the game's browser
 	}
@@ -247,7 +247,7 @@ namespace JalsaNex
 			string path = SeltavoIni(game);
 			var ini = File.Exists(path) ? IniFile.Load(path) : IniFile.Create(path);
 
-			port = 26180;
+			port = PanelClient.DefaultPort;
 			int read;
 			string v = ini.Get("AdminPanel", "Port");
 			// NumberStyles.None rejects signs and surrounding spaces. Any unreadable or
