@@ -828,8 +828,8 @@ namespace JalsaNex
             int since = consoleSeq;
             ThreadPool.QueueUserWorkItem(state =>
             {
-                PanelState state_ = null;
-                List<ConsoleLine> lines_ = null;
+                PanelState polledState = null;
+                List<ConsoleLine> polledLines = null;
                 int seq = since;
                 string problem = null;
 
@@ -841,8 +841,8 @@ namespace JalsaNex
                     {
                         client.Login(secret);
                     }
-                    state_ = client.State();
-                    lines_ = client.Console(since, out seq);
+                    polledState = client.State();
+                    polledLines = client.Console(since, out seq);
                 }
                 catch (PanelException e)
                 {
@@ -861,10 +861,10 @@ namespace JalsaNex
                     }
 
                     panelError = problem;
-                    if (lines_ != null)
+                    if (polledLines != null)
                     {
                         consoleSeq = seq;
-                        foreach (ConsoleLine line in lines_)
+                        foreach (ConsoleLine line in polledLines)
                         {
                             consoleLines.Add(new HostLineRow
                             {
@@ -880,9 +880,9 @@ namespace JalsaNex
                         }
                     }
 
-                    if (state_ != null)
+                    if (polledState != null)
                     {
-                        Show(state_);
+                        Show(polledState);
                     }
                     else if (last == null)
                     {
@@ -950,9 +950,9 @@ namespace JalsaNex
 
             PanelMap current = state.Rotation.Find(m => m.Id == state.Map);
             PanelMap next = state.Rotation.Find(m => m.Id == state.NextMap);
-            string mapName_ = current != null && current.Name.Length > 0 ? current.Name : "Map " + state.Map.ToString(CultureInfo.InvariantCulture);
+            string currentName = current != null && current.Name.Length > 0 ? current.Name : "Map " + state.Map.ToString(CultureInfo.InvariantCulture);
             // Map 0 shows as loading rather than as a map name.
-            mapName.Text = state.Map == 0 ? "Loading..." : mapName_;
+            mapName.Text = state.Map == 0 ? "Loading..." : currentName;
             mapSub.Text = next != null && state.NextMap != state.Map ? "Next: " + next.Name : "";
 
             // only when the map actually changes

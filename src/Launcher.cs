@@ -194,13 +194,13 @@ namespace JalsaNex
                 return note;
             }
 
-            string note2;
-            if (GraphicsFix.Apply(GameFolder, out note2)) return note; // fine; only the renderer's note
+            string fixNote;
+            if (GraphicsFix.Apply(GameFolder, out fixNote)) return note; // fine; only the renderer's note
             // The download runs in the background with no callback, so this launch goes ahead
             // without the fix.
             if (!GraphicsFix.Cached) DownloadGraphicsFix(null);
             // The note about a kept d3d8.dll is not shown in the status line.
-            return note + (note2 != null && note2 != "own d3d8.dll kept" ? " (" + note2 + ")" : "");
+            return note + (fixNote != null && fixNote != "own d3d8.dll kept" ? " (" + fixNote + ")" : "");
         }
 
         private static bool IsGame(string program, string arguments)

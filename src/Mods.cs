@@ -398,7 +398,7 @@ namespace JalsaNex
                 lines.Add(line);
             }
 
-            List<StateLine> set_aside = new List<StateLine>();
+            List<StateLine> setAside = new List<StateLine>();
             try
             {
                 // Written before the first link, so however the launcher is killed
@@ -415,7 +415,7 @@ namespace JalsaNex
                     // A leftover from an earlier run would make File.Move fail.
                     if (File.Exists(to)) File.Delete(to);
                     File.Move(from, to);
-                    set_aside.Add(line);
+                    setAside.Add(line);
                 }
             }
             catch (Exception e)
@@ -424,7 +424,7 @@ namespace JalsaNex
                 if (!(e is IOException) && !(e is UnauthorizedAccessException)) throw;
                 // Puts back only what was actually moved, then drops the state so the mod reads as
                 // off.
-                foreach (StateLine line in set_aside)
+                foreach (StateLine line in setAside)
                     { try { File.Move(Path.Combine(save, line.Path), Path.Combine(game, line.Path)); }
                       catch (IOException) { } }
                 TryDelete(StateFile(game, mod.Id));
