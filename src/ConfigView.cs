@@ -283,14 +283,14 @@ namespace JalsaNex
                 launcher.Status(launcher.Settings.AutoUpdate
                     ? "Update check on start enabled." : "Update check on start disabled.");
             };
-            StackPanel text1, text2;
+            StackPanel startMenuText, updateText;
             return Group("Launcher",
                 LabelledRow("Start menu & igi2:// links",
                     "Adds a Start menu entry and registers igi2:// server invite links for this user.",
-                    startMenuBox, out text1),
+                    startMenuBox, out startMenuText),
                 LabelledRow("Check for updates on start",
                     "Checks for signed Seltavo and launcher updates when opened; installs only when you click Update.",
-                    autoUpdateBox, out text2));
+                    autoUpdateBox, out updateText));
         }
 
         void ShowLauncherOptions()

@@ -225,8 +225,8 @@ namespace JalsaNex
                 return;
             }
 
-            bool cont = row.Mission.Id == launcher.Settings.LastMission;
-            Text("SingleLabel", (cont ? "CONTINUE" : "CAMPAIGN")
+            bool continuing = row.Mission.Id == launcher.Settings.LastMission;
+            Text("SingleLabel", (continuing ? "CONTINUE" : "CAMPAIGN")
                 + "  ·  MISSION " + row.Index + " OF " + missionCount);
             Text("SingleTitle", row.Name);
             string about = row.Mission.Description.Trim();

@@ -248,7 +248,7 @@ namespace JalsaNex
         public bool AllGuns;
         public bool PersistentAccessories;
         public bool BlockVpn;
-        public bool ReqSeltavo;
+        public bool RequiresSeltavo;
         public bool VpnReady;
         public int VpnRanges;
         public int HwGlobal;
@@ -277,7 +277,7 @@ namespace JalsaNex
             state.AllGuns = Json.Bool(answer, "allguns");
             state.PersistentAccessories = Json.Bool(answer, "persist");
             state.BlockVpn = Json.Bool(answer, "blockvpn");
-            state.ReqSeltavo = Json.Bool(answer, "reqneonix");
+            state.RequiresSeltavo = Json.Bool(answer, "reqneonix");
             state.VpnReady = Json.Bool(answer, "vpnready");
             state.VpnRanges = Json.Int(answer, "vpnranges", 0);
             state.HwGlobal = Json.Int(answer, "hwglobal", 0);

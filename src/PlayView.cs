@@ -338,7 +338,7 @@ internal sealed class PlayView {
 
     private ServerRow Row(ServerInfo info) {
         // Versions containing "nxp" get the Text2 brush, all others Text3.
-        bool nova = info.Version.IndexOf("nxp", StringComparison.OrdinalIgnoreCase) >= 0;
+        bool seltavo = info.Version.IndexOf("nxp", StringComparison.OrdinalIgnoreCase) >= 0;
         ServerRow row = new ServerRow {
             Info = info, Name = info.Name,
             Sub = info.Offline ? "No answer" :
@@ -346,7 +346,7 @@ internal sealed class PlayView {
                 (info.Mode.Length > 0 ? "  ·  " + info.Mode : ""),
             Version = info.Version,
             VersionVisibility = info.Version.Length > 0 ? Visibility.Visible : Visibility.Collapsed,
-            VersionFore = Xaml.Brush(nova ? "Text2" : "Text3"),
+            VersionFore = Xaml.Brush(seltavo ? "Text2" : "Text3"),
             Players = info.Offline ? "" : info.NumPlayers + " / " + info.MaxPlayers,
             PlayerNames = info.Offline ? null : info.PlayerNames(16),
             FillWidth = info.MaxPlayers > 0 ? BarWidth * Math.Min(1.0, (double)info.NumPlayers / info.MaxPlayers) : 0,
