@@ -400,7 +400,7 @@ namespace JalsaNex
             {
                 port = Game.DefaultServerPort;
             }
-            string address = port.ToString(CultureInfo.InvariantCulture);
+            string portText = port.ToString(CultureInfo.InvariantCulture);
 
             if (remote && panel != null)
             {
@@ -411,13 +411,13 @@ namespace JalsaNex
                 return;
             }
 
-            addressText.Text = publicAddress != null ? publicAddress + ":" + address
+            addressText.Text = publicAddress != null ? publicAddress + ":" + portText
                 : publicLookedUp ? "No internet connection found" : "Looking up your address...";
-            lanText.Text = lanAddress != null ? "On your network: " + lanAddress + ":" + address : "";
+            lanText.Text = lanAddress != null ? "On your network: " + lanAddress + ":" + portText : "";
 
             bool router = routerBox.IsChecked == true;
             noteText.Text = running != null ? ""
-                : (router ? "Opens UDP port " + address + " on your router. " : "Internet players need UDP port " + address + " open on your router" + (lanAddress != null ? " to " + lanAddress : "") + ". ")
+                : (router ? "Opens UDP port " + portText + " on your router. " : "Internet players need UDP port " + portText + " open on your router" + (lanAddress != null ? " to " + lanAddress : "") + ". ")
                 + "If Windows asks about network access, allow it.";
             noteText.Visibility = noteText.Text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         }
@@ -1342,12 +1342,12 @@ namespace JalsaNex
 
                     listed = found;
                     ShowWhereFound();
-                    string address = port.ToString(CultureInfo.InvariantCulture);
+                    string portText = port.ToString(CultureInfo.InvariantCulture);
 
                     if (found == true)
                     {
                         SetListing(Green, "In the server list",
-                            routerOpen ? "Players find it under Servers as " + running.Name + "." : "Players can join only if UDP port " + address + " is open on your router" + (lanAddress != null ? " to " + lanAddress : "") + ".");
+                            routerOpen ? "Players find it under Servers as " + running.Name + "." : "Players can join only if UDP port " + portText + " is open on your router" + (lanAddress != null ? " to " + lanAddress : "") + ".");
                     }
                     else if (found == false)
                     {
@@ -1356,7 +1356,7 @@ namespace JalsaNex
                         // Before 90 s after start, a missing entry counts as still settling rather
                         // than as unreachable.
                         SetListing(settled ? Red : Yellow, settled ? "Not in the list" : "Not in the list yet",
-                            settled ? "Unreachable. Open UDP port " + address + " on your router" + (lanAddress != null ? " to " + lanAddress : "") + " and allow IGI 2 in Windows Firewall." : "Can take up to a minute.");
+                            settled ? "Unreachable. Open UDP port " + portText + " on your router" + (lanAddress != null ? " to " + lanAddress : "") + " and allow IGI 2 in Windows Firewall." : "Can take up to a minute.");
                     }
                     else
                     {

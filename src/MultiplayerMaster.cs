@@ -262,7 +262,7 @@ public static class GameSpy
         {
             // Bound once so every reply of this round comes back to the same port.
             udp.Bind(new IPEndPoint(IPAddress.Any, 0));
-            try { udp.IOControl(unchecked((int)SioUdpConnReset), new byte[] { 0, 0, 0, 0 }, null); } catch (SocketException) { }
+            try { udp.IOControl(SioUdpConnReset, new byte[] { 0, 0, 0, 0 }, null); } catch (SocketException) { }
 
             // Runs until every address has been sent and none is still pending.
             while (next < servers.Count || pending.Count > 0)
