@@ -505,21 +505,21 @@ public sealed class GameConfig
         return config.Read(argument);
     }
 
-    public string Read(byte[] a)
+    public string Read(byte[] argument)
     {
         // Each kind is a type byte, its payload and a closing 0.
-        if (a.Length == 3 && a[0] == 0x13 && a[2] == 0)
-            return a[1] < names.Count ? names[a[1]] : null;
-        if (a.Length == 3 && a[0] == 0x09 && a[2] == 0)
-            return a[1].ToString(CultureInfo.InvariantCulture);
-        if (a.Length == 4 && a[0] == 0x0A && a[3] == 0)
-            return BitConverter.ToInt16(a, 1).ToString(CultureInfo.InvariantCulture);
-        if (a.Length == 6 && a[0] == 0x0B && a[5] == 0)
-            return BitConverter.ToSingle(a, 1).ToString("R", CultureInfo.InvariantCulture);
-        if (a.Length == 2 && a[1] == 0 && (a[0] == 0x15 || a[0] == 0x16))
-            return a[0] == 0x15 ? "0" : "1";
-        if (a.Length == 3 && a[0] == 0x0F && a[2] == 0)
-            return a[1] < texts.Count ? "'" + texts[a[1]] + "'" : null;
+        if (argument.Length == 3 && argument[0] == 0x13 && argument[2] == 0)
+            return argument[1] < names.Count ? names[argument[1]] : null;
+        if (argument.Length == 3 && argument[0] == 0x09 && argument[2] == 0)
+            return argument[1].ToString(CultureInfo.InvariantCulture);
+        if (argument.Length == 4 && argument[0] == 0x0A && argument[3] == 0)
+            return BitConverter.ToInt16(argument, 1).ToString(CultureInfo.InvariantCulture);
+        if (argument.Length == 6 && argument[0] == 0x0B && argument[5] == 0)
+            return BitConverter.ToSingle(argument, 1).ToString("R", CultureInfo.InvariantCulture);
+        if (argument.Length == 2 && argument[1] == 0 && (argument[0] == 0x15 || argument[0] == 0x16))
+            return argument[0] == 0x15 ? "0" : "1";
+        if (argument.Length == 3 && argument[0] == 0x0F && argument[2] == 0)
+            return argument[1] < texts.Count ? "'" + texts[argument[1]] + "'" : null;
         return null;
     }
 
@@ -652,7 +652,6 @@ public sealed class GameConfig
         Calls.Clear();
         Calls.AddRange(kept);
 
-        int insertAt = at;
         var added = new List<Call>();
         // An empty key list removes the action's remaps and adds none.
         foreach (string key in keys)
@@ -664,7 +663,7 @@ public sealed class GameConfig
             call.Arguments.Add(NameArgument(key));
             added.Add(call);
         }
-        Calls.InsertRange(insertAt, added);
+        Calls.InsertRange(at, added);
     }
 
     private static int U32(byte[] d, int at)
