@@ -434,17 +434,16 @@ namespace JalsaNex
             var all = new List<RadioButton>();
             foreach (string name in names)
             {
-                string value = name;
                 var chip = new RadioButton
                 {
                     Content = name.Length > 0 ? name : "All",
                     Style = Xaml.Style("ChipChoice"),
                     GroupName = "MarketCategory",
-                    IsChecked = value == category
+                    IsChecked = name == category
                 };
                 chip.Checked += delegate
                 {
-                    category = value;
+                    category = name;
                     ShowMods();
                 };
                 all.Add(chip);

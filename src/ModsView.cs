@@ -131,11 +131,10 @@ namespace JalsaNex
             foreach (string k in new[] { "" }.Concat(Mods.KindOrder))
             {
                 if (k.Length > 0 && !has.Contains(k)) continue;
-                string mine = k;
                 // IsChecked is set before the Checked handler is attached, so building the chips
                 // does not start another Reload.
                 RadioButton chip = new RadioButton { Content = k.Length > 0 ? k : "All", Style = Xaml.Style("ChipChoice"), GroupName = "ModKind", IsChecked = k == kind };
-                chip.Checked += (a, b) => { kind = mine; Reload(); };
+                chip.Checked += (a, b) => { kind = k; Reload(); };
                 chips.Add(chip);
             }
             kindChips.ItemsSource = chips;
