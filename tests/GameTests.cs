@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JalsaNex.Tests
 {
-    // The jobs that start the game: the stand-in igi2.exe records what it was started with.
+    // Starting the game: the stand-in igi2.exe records what it was started with.
     public class GameTests
     {
         [Fact]

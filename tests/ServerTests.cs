@@ -72,7 +72,7 @@ namespace JalsaNex.Tests
                 Assert.Equal("Night Ops", ServerSetup.Load(game).Name);
                 using (var found = ServerProcess.Find(game)) Assert.Equal(process.Id, found.Id);
 
-                // J14, J15: the status answer, as for a typed address or a favourite.
+                // The status answer, as for a typed address or a favourite.
                 var info = Query(Game.ParseAddress("127.0.0.1:" + settings.Port));
                 Assert.Equal("Night Ops", info.Name);
                 Assert.Equal("Map 3", info.Map);
@@ -81,7 +81,7 @@ namespace JalsaNex.Tests
                 Assert.Equal(5, info.Players[0].Frags);
                 Assert.Equal("ctf", info.Rule("gametype"));
 
-                // J21: the admin panel.
+                // The admin panel.
                 Assert.Throws<PanelException>(() => new PanelClient("127.0.0.1", panelPort).Login("wrong password"));
                 var panel = LoggedIn(panelPort, password);
                 var state = panel.State();
@@ -99,7 +99,7 @@ namespace JalsaNex.Tests
                 Assert.Equal(5, state.Map);
                 Assert.Throws<PanelException>(() => panel.Command("a", "kick", "id", "99"));
 
-                // J22: the same panel managed as a remote server; after logging out the session is gone.
+                // The same panel managed as a remote server; after logging out the session is gone.
                 var remote = LoggedIn(panelPort, password);
                 Assert.Single(remote.State().Players);
                 remote.Logout();
@@ -108,7 +108,7 @@ namespace JalsaNex.Tests
                 int last;
                 Assert.Equal("status", panel.Console(0, out last).Single().Text);
 
-                // J27: stopping the server.
+                // Stopping the server.
                 ServerProcess.Stop(process, 500);
                 ServerProcess.Forget(game);
                 Assert.Null(ServerProcess.Find(game));
