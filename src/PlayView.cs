@@ -193,8 +193,8 @@ internal sealed class PlayView {
         Game.MasterServer(launcher.HasGame ? launcher.GameFolder : null, out host, out port);
         List<IPEndPoint> favourites = new List<IPEndPoint>();
         foreach (string key in launcher.Settings.Favourites) {
-            IPEndPoint info = ParseIp(key);
-            if (info != null) favourites.Add(info);
+            IPEndPoint favourite = ParseIp(key);
+            if (favourite != null) favourites.Add(favourite);
         }
         if (!background) {
             emptyText.Text = "Getting the server list from " + host + "...";
@@ -259,8 +259,7 @@ internal sealed class PlayView {
         // Favourites that never answered, and custom servers no master knows about, still show up.
         foreach (IPEndPoint favourite in favourites)
             if (!answered.Contains(favourite)) {
-                ServerInfo info = ServerInfo.NoAnswer(favourite);
-                received(info);
+                received(ServerInfo.NoAnswer(favourite));
             }
         string result;
         if (masterError != null)
