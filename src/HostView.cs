@@ -150,7 +150,7 @@ namespace JalsaNex
             copyPasswordButton = Xaml.Find<Button>(Root, "HostCopyPasswordButton");
 
             // Steps by 2 up to 16, then by 4: 2, 4, 6, 8, 10, 12, 14, 16, 20, 24, 28, 32.
-            for (int n = 2; n <= 32; n += n < 16 ? 2 : 4)
+            for (int n = ServerSetup.MinPlayers; n <= ServerSetup.MaxPlayers; n += n < 16 ? 2 : 4)
             {
                 playersBox.Items.Add(n);
             }
@@ -495,7 +495,7 @@ namespace JalsaNex
             ServerSettings settings = new ServerSettings
             {
                 Name = ServerSetup.CleanName(nameBox.Text).Length == 0 ? "IGI 2 server" : ServerSetup.CleanName(nameBox.Text),
-                Password = Game.Clean(passwordBox.Text, 8),
+                Password = Game.Clean(passwordBox.Text, Game.MaxPasswordLength),
                 Port = port,
                 MaxPlayers = playersBox.SelectedItem is int ? (int)playersBox.SelectedItem : 16,
                 Public = publicBox.IsChecked == true,

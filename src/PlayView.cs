@@ -672,7 +672,7 @@ internal sealed class PlayView {
         if (address == null) return;
         string key = PasswordKey(address);
         if (rememberPasswordBox.IsChecked == true) {
-            string password = Game.Clean(passwordBox.Password, 8);
+            string password = Game.Clean(passwordBox.Password, Game.MaxPasswordLength);
             // Ticking the box with no password saves nothing and leaves it ticked.
             if (password.Length == 0) return;
             launcher.Settings.SetServerPassword(key, password);
@@ -782,7 +782,7 @@ internal sealed class PlayView {
     }
 
     private void Join() {
-        string name = Game.Clean(playerName(), 20);
+        string name = Game.Clean(playerName(), Game.MaxNameLength);
         // A name is required before anything else is checked.
         if (name.Length == 0) { launcher.Error("No name yet", "Type your player name at the bottom first."); return; }
         IPEndPoint address = Game.ParseAddress(addressBox.Text);
@@ -793,7 +793,7 @@ internal sealed class PlayView {
         }
         ServerInfo info = FindServer(address);
         string key = PasswordKey(address);
-        string password = Game.Clean(passwordBox.Password, 8);
+        string password = Game.Clean(passwordBox.Password, Game.MaxPasswordLength);
         // A typed password wins over the saved one.
         if (password.Length == 0) password = launcher.Settings.GetServerPassword(key);
         // Only a server known to need a password blocks here; an unknown or silent server is

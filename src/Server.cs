@@ -159,7 +159,7 @@ namespace JalsaNex
 			// A name equal to "IGI2 Server" is not taken over, so the launcher's own default name
 			// stays.
 			if (!string.IsNullOrEmpty(name) && name != "IGI2 Server") s.Name = CleanName(name);
-			s.Password = Game.Clean(config.Text("svpassword") ?? "", 8);
+			s.Password = Game.Clean(config.Text("svpassword") ?? "", Game.MaxPasswordLength);
 			int n;
 			// A port outside 1..65535 keeps the default 26001.
 			if (config.Number("svport", out n) && n > 0 && n <= 65535) s.Port = n;
@@ -176,7 +176,7 @@ namespace JalsaNex
 			// CleanName can come back empty, for instance for a name made only of quotes, so the
 			// default name is used then.
 			config.SetText("svname", CleanName(settings.Name).Length > 0 ? CleanName(settings.Name) : "IGI 2 server");
-			config.SetText("svpassword", Game.Clean(settings.Password, 8));
+			config.SetText("svpassword", Game.Clean(settings.Password, Game.MaxPasswordLength));
 			config.SetNumber("svport", settings.Port);
 			config.SetNumber("maxplayers", Math.Max(MinPlayers, Math.Min(MaxPlayers, settings.MaxPlayers)));
 			config.SetNumber("public", settings.Public ? 1 : 0);
