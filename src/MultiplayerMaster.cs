@@ -252,7 +252,7 @@ public static class GameSpy
         Action<ServerInfo> answered)
     {
         byte[] query = Encoding.ASCII.GetBytes("\\status\\");
-        var buffer = new byte[MaxServers];
+        var buffer = new byte[2048];
         var pending = new Dictionary<IPEndPoint, PendingReply>();
         var timer = Stopwatch.StartNew();
         int next = 0;
