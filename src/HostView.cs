@@ -618,15 +618,15 @@ namespace JalsaNex
                 address += ":" + PanelClient.DefaultPort.ToString(CultureInfo.InvariantCulture);
             }
 
-            IPEndPoint end = Game.ParseAddress(address);
+            IPEndPoint endpoint = Game.ParseAddress(address);
             string host = address.Substring(0, address.LastIndexOf(':'));
-            if (end == null)
+            if (endpoint == null)
             {
                 launcher.Error("Manage a server", "\"" + remoteAddressBox.Text.Trim() + "\" is not an address like 1.2.3.4:26180.");
                 return;
             }
 
-            PanelClient client = new PanelClient(host, end.Port);
+            PanelClient client = new PanelClient(host, endpoint.Port);
             launcher.Status("Connecting to " + client.Address + "...");
             ThreadPool.QueueUserWorkItem(state =>
             {
